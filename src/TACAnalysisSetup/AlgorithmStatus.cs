@@ -1,0 +1,10 @@
+namespace TACAnalysisSetup
+{
+    public enum AlgorithmStatus
+    {
+        Running,
+        Success,
+        Failed,
+        Cancelled
+    }
+}

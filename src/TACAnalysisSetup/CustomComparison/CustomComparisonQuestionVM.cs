@@ -1,0 +1,10 @@
+using TACResources.ViewModels;
+
+namespace TACAnalysisSetup.CustomComparison
+{
+    public enum QuestionPartType
+    {
+        Sentence,
+        FactorLevelSelection
+    }
+}

@@ -1,0 +1,9 @@
+namespace TACAnalysisSetup.SampleTable
+{
+    public enum SampleFileType
+    {
+        CEL,
+        CHP,
+        Unknown
+    }
+}

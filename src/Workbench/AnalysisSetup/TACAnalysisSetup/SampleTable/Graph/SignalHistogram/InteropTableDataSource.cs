@@ -1,0 +1,54 @@
+using System;
+using System.Linq;
+using TACResources.Table;
+
+namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
+{
+    public class InteropTableDataSource : ISignalHistogramDataSource, IDisposable
+    {
+        public event EventHandler DataUpdated;
+        public event EventHandler SelectionChanged;
+
+        private readonly InteropTableVM _sourceTable;
+
+        public string[] GetCategories() =>
+            _sourceTable.Collection.Select((i) => i.ID).ToArray();
+
+        public double[] GetValues()
+        {
+            var r = new Random();
+            return Enumerable.Range(0, _sourceTable.Collection.Count).Select(i => r.NextDouble() * 10).ToArray();
+        }
+
+        public InteropTableDataSource(InteropTableVM sourceTable)
+        {
+            _sourceTable = sourceTable;
+        }
+
+        protected virtual void OnDataUpdated()
+        {
+            DataUpdated?.Invoke(this, EventArgs.Empty);
+        }
+
+        protected virtual void OnSelectionChanged()
+        {
+            SelectionChanged?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Dispose()
+        {
+            _sourceTable.Collection.CollectionChanged -= CollectionOnCollectionChanged;
+            _sourceTable.Collection.SelectionChanged -= CollectionOnSelectionChanged;
+        }
+
+        private void CollectionOnSelectionChanged(object sender, EventArgs eventArgs)
+        {
+            OnSelectionChanged();
+        }
+
+        private void CollectionOnCollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args)
+        {
+            OnDataUpdated();
+        }
+    }
+}
