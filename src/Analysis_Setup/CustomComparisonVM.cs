@@ -30,7 +30,7 @@ namespace TACAnalysisSetup.CustomComparison
 
             //Get columns
             Columns = _attributeTable.Columns
-                                    .Where(c => c.ColumnType == TACAttributeColumnType.NA || c.ColumnType == TACAttributeColumnType.FactorColumn)
+                                    .Where(c => c.ColumnType == TACAttributeColumnType.Text || c.ColumnType == TACAttributeColumnType.Factor)
                                     .Select(c => new FactorColumnVM(c))
                                     .ToList();
 
@@ -39,7 +39,7 @@ namespace TACAnalysisSetup.CustomComparison
 
             foreach (var c in _attributeTable.Columns)
             {
-                if (c.ColumnType == TACAttributeColumnType.NA || c.ColumnType == TACAttributeColumnType.FactorColumn)
+                if (c.ColumnType == TACAttributeColumnType.Text || c.ColumnType == TACAttributeColumnType.Factor)
                     continue;
                 
                 if (!attrColTypes.TryGetValue(c.ColumnType, out var columns))
@@ -59,7 +59,7 @@ namespace TACAnalysisSetup.CustomComparison
 
             //Get covariates
             string covariatesStr = _attributeTable.Columns
-                                    .Where(c => c.ColumnType == TACAttributeColumnType.CovariateColumn)
+                                    .Where(c => c.ColumnType == TACAttributeColumnType.Covariate)
                                     .Select(c => c.ColumnName)
                                     .ToArray() is string[] covariates && covariates.Length > 0 
                                         ? string.Join(" & ", covariates) 
@@ -79,7 +79,7 @@ namespace TACAnalysisSetup.CustomComparison
             }
 
             //Generate predefined comparisons
-            var factors = _attributeTable.Columns.Where(c => c.ColumnType == TACAttributeColumnType.FactorColumn).ToArray();
+            var factors = _attributeTable.Columns.Where(c => c.ColumnType == TACAttributeColumnType.Factor).ToArray();
 
             if (factors.Length > 0)
             {
@@ -303,7 +303,7 @@ namespace TACAnalysisSetup.CustomComparison
             //and will be discarded after this function is called
             foreach(var colInclude in factorsColToInclude)
             {
-                colInclude.ColumnType = TACAttributeColumnType.FactorColumn;
+                colInclude.ColumnType = TACAttributeColumnType.Factor;
             }
 
             //Generate design matix
@@ -311,7 +311,7 @@ namespace TACAnalysisSetup.CustomComparison
             designMatrix = DesignMatrixHelper.GenerateDesignMatrix(_attributeTable, factorsColToInclude.ToArray(), factorLevelDict);
 
             //Check whether blocks are present
-            TACAttributeColumn[] blockingCols = _attributeTable.Columns.Where(c => c.ColumnType == TACAttributeColumnType.CovariateColumn || c.ColumnType == TACAttributeColumnType.BlockingColumn).ToArray();
+            TACAttributeColumn[] blockingCols = _attributeTable.Columns.Where(c => c.ColumnType == TACAttributeColumnType.Covariate || c.ColumnType == TACAttributeColumnType.Blocking).ToArray();
             if (blockingCols.Length > 0)
             {
                 blockingMatrix = DesignMatrixHelper.GenerateDesignMatrix(_attributeTable, blockingCols, factorLevelDict);

@@ -15,7 +15,7 @@ namespace TACAnalysisSetup.CustomComparison
         public List<SelectableFactorColumnVM> Columns { get; private set; }
         public string Error { get { return _error; } set { SetField(ref _error, value); } }
         public ICommand ClearCommand { get; private set; }
-        public FactorLevelSelectionVM(List<FactorColumnVM> columns, Action<FactorLevelSelectionVM> selectionChanged, bool multiSelection)
+        public FactorLevelSelectionVM(List<FactorColumnVM> columns, Action<FactorLevelSelectionVM> selectionChanged, bool multiSelection = false)
         {
             _multiSelection = multiSelection;
             _selectionChanged = selectionChanged;

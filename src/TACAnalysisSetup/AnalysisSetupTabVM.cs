@@ -14,7 +14,6 @@ using TACLibrary;
 using TACLibrary.Analysis;
 using TACLibrary.Config;
 using TACLibrary.Downloader;
-using TACLibrary.FileConverter;
 using TACPreferences;
 using TACResources;
 using TACResources.ViewModels;
@@ -265,7 +264,7 @@ namespace TACAnalysisSetup
 					{
 						foreach (string column in reanalyzePayload.Columns)
 						{
-							Table.AddAttributeColumn(column, setActive: false);
+							Table.AddAttributeColumn(column, notify: false);
 						}
 						Table.RaiseAttributeColumnsChanged();
 					}
@@ -768,7 +767,7 @@ namespace TACAnalysisSetup
 					{
 						OnRunAnalysis(analysisType, attributeTable, Table.CurrentFileType, Table.CurrentArrayType, outputFolder, ResultName, tacResultPath, currentConfigVersion, Table.CurrentSummarizeMethod, libPath, ConfigService.Instance.GetConfigValueBool("NetAffxAutomaticDownload", "NetAffx", defaultValue: false), algorithmSetting, designMatrix, contrastMatrix, blockingMatrix, factorLevelDict, originalOrders);
 					});
-					Progress.AddMessage("Analysis Completed Successfully", addLineBefore: false);
+					Progress.AddMessage("Analysis Completed Successfully", isError: false);
 					Progress.Finish(AlgorithmStatus.Success);
 					Table.Reset();
 					SetDefaultOutputFolderAndName(setOutputFolder: false);
@@ -784,12 +783,12 @@ namespace TACAnalysisSetup
 					{
 						if (ex is OperationCanceledException)
 						{
-							Progress.AddMessage("Analysis Cancelled", addLineBefore: true);
+							Progress.AddMessage("Analysis Cancelled", isError: true);
 							Progress.Finish(AlgorithmStatus.Cancelled);
 						}
 						else
 						{
-							Progress.AddMessage("Analysis Failed: " + ex.Message, addLineBefore: true);
+							Progress.AddMessage("Analysis Failed: " + ex.Message, isError: true);
 							Progress.Finish(AlgorithmStatus.Failed);
 						}
 					}
@@ -941,7 +940,7 @@ namespace TACAnalysisSetup
 							}
 							if (Progress != null)
 							{
-								Progress.AddMessage(msg, timeStamp);
+								Progress.AddMessage(msg, timeStamp, false);
 							}
 						}
 					}, arrayType, analysisType, libPath, attributeTable, resultName, tacResultPath, outputFolder, algorithmSetting, configVersion, method, designMatrix, contrastMatrix, blockingMatrix, factorLevelDict, originalOrders);

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 using TACLibrary;
-using TACLibrary.Algorithms;
 using TACResources;
 using TACResources.ViewModels;
 

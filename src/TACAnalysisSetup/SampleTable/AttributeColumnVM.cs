@@ -11,8 +11,8 @@ namespace TACAnalysisSetup.SampleTable
 
         private string _columnName;
         private readonly Action<AttributeColumnVM> _onColumnTypeChanged;
-        private static readonly TACAttributeColumnType[] _columnTypes;
-        private TACAttributeColumnType _columnType = TACAttributeColumnType.General;
+        private static readonly TACAttributeColumnType[] _columnTypes = (TACAttributeColumnType[])Enum.GetValues(typeof(TACAttributeColumnType));
+        private TACAttributeColumnType _columnType = TACAttributeColumnType.Text;
 
         #endregion
 

@@ -7,15 +7,12 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using TACViewerLibrary;
 using TACResources.ViewModels;
 using TACLibrary;
 using TACLibrary.Config;
 using TACLibrary.Downloader;
 using TACLibrary.Calvin;
 using TACLibrary.ARR;
-using TACAnalysisSetup.CHP2CHP;
-using TACAnalysisSetup.Config;
 using TACResources;
 
 namespace TACAnalysisSetup.SampleTable

@@ -9,7 +9,6 @@ using TACLibrary.Config;
 using System.IO;
 using TACResources;
 using TACResources.IO;
-using TACResources.CodeAction;
 using TACResources.Table;
 using TACViewerLibrary.Graph.BoxPlot;
 

@@ -1,7 +1,6 @@
 using System.Windows.Documents;
 using System.Windows.Media;
 using TACResources;
-using TACResources.ColorScale.View;
 
 namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
 {
