@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Affymetrix.Data.Calvin;
+using TACLibrary.ARR;
+using TACLibrary.Calvin;
+using Xunit;
+
+namespace TACAnalysisSetup.Tests
+{
+    public class CalvinTests
+    {
+        private static string Param(CalvinData data, string name)
+        {
+            string value;
+            CalvinHelper.FindParameter(data.DataHeader, name, out value, StringComparison.OrdinalIgnoreCase);
+            return value;
+        }
+
+        [Fact]
+        public void CelHeaderChainAndIntensitiesReadBack()
+        {
+            string path = Path.Combine(TestSetup.NewFolder(), "S1.CEL");
+            float[] values = Enumerable.Range(1, 12).Select(i => i * 10f).ToArray();
+            CalvinWriter.WriteCel(path, "Mini-Array", 3, 4, values, "array-1");
+            using (Stream stream = File.OpenRead(path))
+            {
+                CalvinData data;
+                CalvinProcessor processor = CalvinProcessor.OpenCalvinData(stream, out data);
+                string arrayType, fileId, arrayId;
+                CalvinHelper.GetArrayInfo(data, out arrayType, out fileId, out arrayId);
+                Assert.Equal(("Mini-Array", "array-1", "3", "4"), (arrayType, arrayId, Param(data, "affymetrix-cel-rows"), Param(data, "AFFYMETRIX-CEL-COLS")));
+                Assert.False(string.IsNullOrEmpty(fileId));
+
+                // cell index = row * cols + col; jumps back and forth through a 2-row buffer as ImageVM does
+                using (IDataSetCursor cursor = processor.OpenDataSet("Default Group", "Intensity", 2, true))
+                {
+                    Column<float> column = (Column<float>)cursor.Columns.First(c => c.Name == "Intensity");
+                    int offset = cursor.GetColumnOffset(column);
+                    Assert.Equal(12, cursor.RowCount);
+                    foreach (int cell in new[] { 11, 0, 5, 6, 1, 10 })
+                    {
+                        cursor.Row = cell;
+                        Assert.Equal(values[cell], cursor.GetColumnValue_Fast(column, offset));
+                    }
+                }
+            }
+            string[] names;
+            Assert.Equal(values.Select(v => (float)Math.Log2(v)), CalvinHelper.ReadSignals(path, out names));
+            Assert.Null(names);
+        }
+
+        [Fact]
+        public void ChpGivesPgfProbesetCountAndSignals()
+        {
+            string path = Path.Combine(TestSetup.NewFolder(), "S1.rma-gene-full.chp");
+            string[] probesets = { "PS1", "PS_long_2", "P3" };
+            float[] signals = { 7.5f, 8f, 2.25f };
+            CalvinWriter.WriteChp(path, "Mini-Array", "Mini-Array.r1.pgf", probesets, signals, "array-1");
+            using (Stream stream = File.OpenRead(path))
+            {
+                // what SampleRowVM reads of an imported CHP
+                CalvinData data;
+                CalvinProcessor processor = CalvinProcessor.OpenCalvinData(stream, out data);
+                string arrayType, fileId, arrayId, group, set, column;
+                bool usingQuant;
+                CalvinHelper.GetArrayInfo(data, out arrayType, out fileId, out arrayId);
+                CalvinHelper.GetSignalDatasetInfo(data, out group, out set, out column, out usingQuant);
+                Assert.Equal(("Mini-Array", "array-1", "Mini-Array.r1.pgf"), (arrayType, arrayId, Param(data, "affymetrix-algorithm-param-apt-opt-pgf-file")));
+                Assert.Equal(3, processor.GetDataSetRowCount(group, set));
+            }
+            string[] names;
+            Assert.Equal(signals, CalvinHelper.ReadSignals(path, out names));
+            Assert.Equal(probesets, names);
+        }
+
+        [Fact]
+        public void GcosCelIsRefusedThenConvertedInPlace()
+        {
+            string path = Path.Combine(TestSetup.NewFolder(), "G1.CEL");
+            float[] values = { 100, 200, 300, 400, 500, 600 };
+            CalvinWriter.WriteXdaCel(path, "Mini-Array", 2, 3, values);
+            string[] names;
+            InvalidDataException ex = Assert.Throws<InvalidDataException>(() => CalvinHelper.ReadSignals(path, out names));
+            Assert.Equal("Not a Calvin file; expected magic number 59, found 64.", ex.Message);
+
+            Assert.True(CalvinHelper.ConvertGCOSCELFile(path));
+            Assert.False(CalvinHelper.ConvertGCOSCELFile(path)); // no longer a GCOS file
+            using (Stream stream = File.OpenRead(path))
+            {
+                CalvinData data;
+                CalvinProcessor.OpenCalvinData(stream, out data);
+                Assert.Equal(("Mini-Array", "2", "3"), (Param(data, "affymetrix-array-type"), Param(data, "affymetrix-cel-rows"), Param(data, "affymetrix-cel-cols")));
+            }
+            Assert.Equal(values.Select(v => (float)Math.Log2(v)), CalvinHelper.ReadSignals(path, out names));
+        }
+
+        [Fact]
+        public void ArrIsFoundByBaseNameOrArrayIdAndRoundTrips()
+        {
+            string folder = TestSetup.NewFolder();
+            string cel = Path.Combine(folder, "S1.CEL"), chp = Path.Combine(folder, "S1.rma-gene-full.chp");
+            CalvinWriter.WriteCel(cel, "Mini-Array", 1, 1, new[] { 1f }, "array-1");
+            CalvinWriter.WriteChp(chp, "Mini-Array", "Mini-Array.pgf", new[] { "P1" }, new[] { 1f }, "array-1");
+            Dictionary<string, string> attributes = new Dictionary<string, string> { { "Condition", "Tumor <1> & \"2\"" }, { "Batch", "" } };
+            string arrPath = SampleFileUtilities.GetDefaultARRFilePath(cel);
+            SampleFileUtilities.SaveAttributes(cel, arrPath, attributes);
+
+            ARRFileReader reader = new ARRFileReader();
+            string found = null;
+            Assert.Equal(attributes, reader.GetAttributes(cel, null, ref found));
+            Assert.Equal(arrPath, found);
+            found = null;
+            Assert.Equal(attributes, reader.GetAttributes(chp, "array-1", ref found));
+            Assert.Equal(arrPath, found);
+            Assert.Null(reader.GetAttributes(chp, "array-2", ref found));
+        }
+    }
+}
