@@ -31,6 +31,7 @@ namespace TACAnalysisSetup
             if (OnReloading != null)
                 OnReloading(this, EventArgs.Empty);
 
+            this.TableAccessor = new InteropTableAccessor(_sampleTable);
             base.Reload(reloadRows);
 
             if (this.AllColumns != null)

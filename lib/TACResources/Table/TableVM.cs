@@ -1,0 +1,111 @@
+using System.Collections.Generic;
+using System.Linq;
+using TACLibrary.Config;
+using TACLibrary.Table;
+using TACResources.ViewModels;
+
+namespace TACResources.Table
+{
+    /// <summary>A column of a <see cref="TableVM"/>.</summary>
+    public class TableColumnVM : BaseVM
+    {
+        private int _columnOrderIndex;
+
+        public TableColumnVM(ColumnInfo info)
+        {
+            Info = info;
+        }
+
+        public ColumnInfo Info { get; private set; }
+
+        public string ColumnName
+        {
+            get { return Info.ColumnName; }
+        }
+
+        public int ColumnOrderIndex
+        {
+            get { return _columnOrderIndex; }
+            set { SetField(ref _columnOrderIndex, value); }
+        }
+    }
+
+    /// <summary>
+    /// A table view model over an <see cref="ITableAccessor"/>: one <see cref="RowVM"/> per accessor row
+    /// (its id read from the accessor's id column) and one <see cref="TableColumnVM"/> per accessor column.
+    /// </summary>
+    public abstract class TableVM : DisposableVM
+    {
+        private const string LastRowSelectionKey = "TableLastRowSelection";
+
+        /// <param name="parent">Not used here (the callers pass null).</param>
+        /// <param name="context">Not used here (the callers pass null).</param>
+        protected TableVM(string tableName, ViewerSetting setting, object parent, object context)
+        {
+            TableName = tableName;
+            Settings = setting ?? new ViewerSetting();
+            Collection = new RowCollection();
+        }
+
+        public string TableName { get; private set; }
+
+        public ViewerSetting Settings { get; private set; }
+
+        public ITableAccessor TableAccessor { get; set; }
+
+        /// <summary>The rows; the same instance for the table's lifetime.</summary>
+        public RowCollection Collection { get; private set; }
+
+        /// <summary>The accessor's columns in its order; null before the first load.</summary>
+        public List<TableColumnVM> AllColumns { get; private set; }
+
+        /// <summary>The view settings from <see cref="GetDefaultViewSettings"/>, taken at Initialize.</summary>
+        public List<TableViewSetting> ViewSettings { get; private set; }
+
+        /// <summary>Loads the table from <see cref="TableAccessor"/>.</summary>
+        public virtual void Initialize()
+        {
+            ViewSettings = GetDefaultViewSettings();
+            Reload(true);
+        }
+
+        /// <summary>
+        /// Rereads the columns and, when reloadRows, the rows from the accessor; rows keep their selection by id.
+        /// </summary>
+        public virtual void Reload(bool reloadRows)
+        {
+            ITableAccessor accessor = TableAccessor;
+            AllColumns = accessor == null ? null : accessor.Columns.Select(c => new TableColumnVM(c)).ToList();
+            OnPropertyChanged(nameof(AllColumns));
+
+            if (!reloadRows)
+                return;
+
+            HashSet<string> selected = new HashSet<string>(Collection.SelectedRows.Select(r => r.ID).Where(id => id != null));
+            List<RowVM> rows = new List<RowVM>();
+            if (accessor != null)
+            {
+                ITableColumn<string> idColumn = accessor.TryGetColumn<string>(new ColumnIdentifier(accessor.IDColumnKey), false);
+                for (int i = 0; i < accessor.RowCount; i++)
+                {
+                    string id = null;
+                    if (idColumn != null)
+                        idColumn.TryGetValue(i, out id);
+                    rows.Add(new RowVM(i, id) { IsSelected = id != null && selected.Contains(id) });
+                }
+            }
+            Collection.Reset(rows);
+        }
+
+        /// <summary>Keeps the ids of the selected rows in <see cref="Settings"/> ("TableLastRowSelection").</summary>
+        public void Save()
+        {
+            Settings.Set(LastRowSelectionKey, Collection.SelectedRows.Select(r => r.ID).ToArray());
+        }
+
+        protected virtual List<TableViewSetting> GetDefaultViewSettings()
+        {
+            return new List<TableViewSetting>();
+        }
+    }
+}
