@@ -18,6 +18,27 @@ namespace TACAnalysisSetup.SampleTable
         public SampleTableView()
         {
             InitializeComponent();
+            DataContextChanged += OnDataContextChanged;
+        }
+
+        private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            var oldVM = e.OldValue as SampleTableVM;
+            if (oldVM != null)
+            {
+                oldVM.AttributeColumnsChanged -= SyncColumns;
+                oldVM.AttributeValueChanged -= OnAttributeValueChanged;
+                oldVM.UpdateRowSelection -= OnUpdateRowSelection;
+                oldVM.ClearSortingEvent -= ClearSorting;
+            }
+            var newVM = e.NewValue as SampleTableVM;
+            if (newVM != null)
+            {
+                newVM.AttributeColumnsChanged += SyncColumns;
+                newVM.AttributeValueChanged += OnAttributeValueChanged;
+                newVM.UpdateRowSelection += OnUpdateRowSelection;
+                newVM.ClearSortingEvent += ClearSorting;
+            }
         }
 
         public void OnUpdateRowSelection(object sender, DatabindableEventArgs e)

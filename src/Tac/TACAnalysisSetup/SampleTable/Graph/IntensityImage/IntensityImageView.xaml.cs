@@ -33,6 +33,13 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
             SaveImageHelper.SaveImage(IntensityImageListBox, menuItem.Tag as string);
         }
 
+        private void IntensityImageListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            IntensityImageDialogVM vm = DataContext as IntensityImageDialogVM;
+            if (vm != null)
+                vm.SelectedItems = IntensityImageListBox.SelectedItems;
+        }
+
         private void Thumbnail_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             if (e.ClickCount > 1)

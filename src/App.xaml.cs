@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TACAnalysisSetup
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TACAnalysisSetup
+{
+    public partial class AnalysisSetupTabView : UserControl
+    {
+        public AnalysisSetupTabView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TACAnalysisSetup.SampleTable.Graph.PCA
+{
+    public partial class PCADialogView : UserControl
+    {
+        public PCADialogView()
+        {
+            InitializeComponent();
+        }
+    }
+}

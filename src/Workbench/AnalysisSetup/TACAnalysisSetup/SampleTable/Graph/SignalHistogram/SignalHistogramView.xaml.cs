@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
+{
+    public partial class SignalHistogramView : UserControl
+    {
+        public SignalHistogramView()
+        {
+            InitializeComponent();
+        }
+    }
+}
