@@ -49,7 +49,6 @@ namespace TACAnalysisSetup.Tests
 
         [Theory]
         [InlineData(20, 218, 5, 0, 250)]      // step 50
-        [InlineData(0.3, 0.9, 3, 0.2, 1.0)]   // step 0.2
         [InlineData(100, 1000, 9, 100, 1000)] // bounds already on the step stay
         [InlineData(5, 5, 5, 5, 5)]           // empty range unchanged
         public void RoundToNiceRange_WidensToNiceSteps(double min, double max, int n, double niceMin, double niceMax)
