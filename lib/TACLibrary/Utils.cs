@@ -142,14 +142,22 @@ namespace TACLibrary
 
         /// <summary>
         /// Opens a result in the TAC viewer set in the settings ("TACViewerPath"), else with the program the shell associates with it.
+        /// The viewer is another program: when it can't be started, that is logged and the result stays.
         /// </summary>
         public static void StartTACViewer(string path)
         {
             string viewer = ConfigService.Instance.GetConfigValue("TACViewerPath");
-            if (!string.IsNullOrEmpty(viewer))
-                Process.Start(new ProcessStartInfo(viewer) { ArgumentList = { path }, UseShellExecute = false });
-            else
-                Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            try
+            {
+                if (!string.IsNullOrEmpty(viewer))
+                    Process.Start(new ProcessStartInfo(viewer) { ArgumentList = { path }, UseShellExecute = false });
+                else
+                    Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(ex);
+            }
         }
 
         public static void TryDelete(string path)

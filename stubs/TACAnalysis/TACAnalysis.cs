@@ -92,10 +92,7 @@ namespace TACLibrary.Analysis
                 if (hasContrasts)
                     writer.WriteLine("#%FoldChange=log2");
                 if (_setting != null)
-                {
-                    foreach (var p in _setting.Parameters.Values)
-                        writer.WriteLine("#%Algorithm-{0}={1}", p.Key, p.CurrentValue);
-                }
+                    WriteParameters(writer, _setting.Parameters.Values);
                 foreach (int i in sampleOrder)
                 {
                     var row = _table.Rows[i];
@@ -235,6 +232,16 @@ namespace TACLibrary.Analysis
                         pValues[c][p] = 2 * StudentT.CDF(0, 1, df, -Math.Abs(t));
                     }
                 }
+            }
+        }
+
+        private static void WriteParameters(StreamWriter writer, IEnumerable<TACAlgorithmParameter> parameters)
+        {
+            foreach (var p in parameters)
+            {
+                writer.WriteLine("#%Algorithm-{0}={1}", p.Key, string.IsNullOrEmpty(p.CurrentValue) ? p.Default : p.CurrentValue);
+                if (p is CategoryParameter category)
+                    WriteParameters(writer, category.Parameters);
             }
         }
 

@@ -63,7 +63,7 @@ namespace TACLibrary.Analysis
                 for (int c = 0; c < combinations.Count; c++)
                     values[r, c] = combinations[c].SequenceEqual(sampleLevels[r]) ? 1 : 0;
                 for (int c = 0; c < covariates.Length; c++)
-                    values[r, combinations.Count + c] = Utils.ParseDouble_EN(table.Rows[r][covariates[c].ColumnName]) ?? 0;
+                    values[r, combinations.Count + c] = double.TryParse(table.Rows[r][covariates[c].ColumnName], out double value) ? value : 0; // as the setup check reads it
             }
             return new DesignMatrix(values, columnPairs, columns);
         }
