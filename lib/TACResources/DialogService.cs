@@ -140,7 +140,7 @@ namespace TACResources
 
         public bool ShowSelectFilesDialog(string title, string[] filters, out string[] files, FolderType folder)
         {
-            OpenFileDialog dlg = new OpenFileDialog { Title = title, Filter = string.Join("|", filters), Multiselect = true, InitialDirectory = GetFolder(folder) };
+            OpenFileDialog dlg = new OpenFileDialog { Title = title, Filter = string.Join("|", filters.Select(f => f.Contains('|') ? f : f + "|" + f)), Multiselect = true, InitialDirectory = GetFolder(folder) };
             files = Show(dlg) ? dlg.FileNames : null;
             Remember(folder, files == null ? null : files.FirstOrDefault());
             return files != null && files.Length > 0;

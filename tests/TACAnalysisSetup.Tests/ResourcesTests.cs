@@ -77,8 +77,10 @@ namespace TACAnalysisSetup.Tests
             table.Collection.Select(new List<RowVM> { table.Collection[1] });
             Assert.Equal(1, selectionChanges);
 
+            RowVM s2 = table.Collection[1];
             accessor.Ids = new[] { "S2.CEL", "S4.CEL" };
             table.Reload(true);
+            Assert.Same(s2, table.Collection[0]);
             Assert.Equal(2, resets);
             Assert.Equal(new[] { "S2.CEL" }, table.Collection.SelectedRows.Select(r => r.ID));
             Assert.Equal(0, table.Collection.SelectedRows.Single().RowIndex);

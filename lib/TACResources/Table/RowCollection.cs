@@ -18,7 +18,7 @@ namespace TACResources.Table
             ID = id;
         }
 
-        public int RowIndex { get; private set; }
+        public int RowIndex { get; internal set; }
 
         public string ID { get; private set; }
 

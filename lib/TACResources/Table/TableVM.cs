@@ -82,6 +82,10 @@ namespace TACResources.Table
                 return;
 
             HashSet<string> selected = new HashSet<string>(Collection.SelectedRows.Select(r => r.ID).Where(id => id != null));
+            // a row keeps its RowVM across reloads (those who hold it, such as the graphs, still find it), only its index changes
+            Dictionary<string, RowVM> previous = new Dictionary<string, RowVM>();
+            foreach (RowVM row in Collection.Where(r => r.ID != null))
+                previous[row.ID] = row;
             List<RowVM> rows = new List<RowVM>();
             if (accessor != null)
             {
@@ -91,7 +95,12 @@ namespace TACResources.Table
                     string id = null;
                     if (idColumn != null)
                         idColumn.TryGetValue(i, out id);
-                    rows.Add(new RowVM(i, id) { IsSelected = id != null && selected.Contains(id) });
+                    RowVM row;
+                    if (id == null || !previous.TryGetValue(id, out row))
+                        row = new RowVM(i, id);
+                    row.RowIndex = i;
+                    row.IsSelected = id != null && selected.Contains(id);
+                    rows.Add(row);
                 }
             }
             Collection.Reset(rows);
