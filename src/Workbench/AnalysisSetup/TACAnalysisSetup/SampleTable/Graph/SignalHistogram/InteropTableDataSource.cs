@@ -23,6 +23,8 @@ namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
         public InteropTableDataSource(InteropTableVM sourceTable)
         {
             _sourceTable = sourceTable;
+            _sourceTable.Collection.CollectionChanged += CollectionOnCollectionChanged;
+            _sourceTable.Collection.SelectionChanged += CollectionOnSelectionChanged;
         }
 
         protected virtual void OnDataUpdated()

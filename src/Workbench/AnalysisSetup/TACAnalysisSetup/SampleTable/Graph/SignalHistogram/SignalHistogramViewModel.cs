@@ -53,6 +53,7 @@ namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
         {
             _dataSource.SelectionChanged -= DataSourceOnSelectionChanged;
             _dataSource.DataUpdated -= DataSourceOnDataUpdated;
+            (_dataSource as IDisposable)?.Dispose();
         }
     }
 }
