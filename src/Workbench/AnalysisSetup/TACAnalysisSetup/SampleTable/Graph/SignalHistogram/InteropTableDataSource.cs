@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using TACResources.IO;
 using TACResources.Table;
 
 namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
@@ -14,11 +15,8 @@ namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
         public string[] GetCategories() =>
             _sourceTable.Collection.Select((i) => i.ID).ToArray();
 
-        public double[] GetValues()
-        {
-            var r = new Random();
-            return Enumerable.Range(0, _sourceTable.Collection.Count).Select(i => r.NextDouble() * 10).ToArray();
-        }
+        public double[] GetValues() =>
+            _sourceTable.Collection.Select((i) => BoxPlotDataReader.GetPercentiles(_sourceTable.GetFilePath(i.RowIndex)).Median).ToArray();
 
         public InteropTableDataSource(InteropTableVM sourceTable)
         {

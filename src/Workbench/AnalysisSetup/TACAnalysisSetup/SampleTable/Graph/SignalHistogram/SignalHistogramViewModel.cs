@@ -30,8 +30,26 @@ namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
             LoadDataFromDataSource();
         }
 
+        private string[] _categories;
+
+        public string[] Categories
+        {
+            get { return _categories; }
+            private set { SetField(ref _categories, value, "Categories"); }
+        }
+
+        private double[] _values;
+
+        public double[] Values
+        {
+            get { return _values; }
+            private set { SetField(ref _values, value, "Values"); }
+        }
+
         private void LoadDataFromDataSource()
         {
+            Categories = _dataSource.GetCategories();
+            Values = _dataSource.GetValues();
         }
 
         private static DialogWindowOptions GetDialogOptions()
