@@ -7,12 +7,16 @@ using System.Xml.Linq;
 
 namespace TACLibrary.ARR
 {
-    /// <summary>Reads the attributes of a sample from an ARR file written by <see cref="SampleFileUtilities.SaveAttributes"/>.</summary>
+    /// <summary>
+    /// Reads the attributes of a sample from its ARR file, the Command Console sample file (XML, often UTF-16):
+    /// ArraySetFile &gt; PhysicalArrays &gt; PhysicalArray (GUID = the array id), and ArraySetFile &gt; UserAttributes &gt;
+    /// UserAttribute (Name) &gt; UserAttributeValue, the sample's attributes.
+    /// </summary>
     public class ARRFileReader
     {
         /// <summary>
         /// The attributes from the ARR beside the sample with its base name, else from an ARR in that folder
-        /// whose physical array id is <paramref name="arrayID"/>; null (and arrPath unchanged) when none.
+        /// with a physical array whose GUID is <paramref name="arrayID"/>; null (and arrPath unchanged) when none.
         /// </summary>
         public Dictionary<string, string> GetAttributes(string filePath, string arrayID, ref string arrPath)
         {
@@ -35,7 +39,7 @@ namespace TACLibrary.ARR
             return null;
         }
 
-        /// <summary>The attributes of the first physical array (with the given id when not null); null when none or not an ARR.</summary>
+        /// <summary>The user attributes of the ARR (that holds the physical array with the given id when not null); null when not an ARR.</summary>
         private static Dictionary<string, string> Read(string file, string arrayID, ref string arrPath)
         {
             XDocument doc;
@@ -47,13 +51,14 @@ namespace TACLibrary.ARR
             {
                 return null;
             }
-            XElement array = doc.Descendants("PhysicalArray").FirstOrDefault(a => arrayID == null || (string)a.Attribute("ID") == arrayID);
-            if (array == null)
+            if (doc.Root.Name != "ArraySetFile")
+                return null;
+            if (arrayID != null && !doc.Root.Elements("PhysicalArrays").Elements("PhysicalArray").Any(a => (string)a.Attribute("GUID") == arrayID))
                 return null;
             arrPath = file;
             Dictionary<string, string> result = new Dictionary<string, string>();
-            foreach (XElement attribute in array.Elements("Attribute"))
-                result[(string)attribute.Attribute("Name")] = attribute.Value;
+            foreach (XElement attribute in doc.Root.Elements("UserAttributes").Elements("UserAttribute"))
+                result[(string)attribute.Attribute("Name")] = (string)attribute.Element("UserAttributeValue") ?? string.Empty;
             return result;
         }
     }

@@ -1,26 +1,43 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Affymetrix.Data.Calvin;
 using TACLibrary.Calvin;
 
 namespace TACLibrary.ARR
 {
-    /// <summary>
-    /// Writes ARR files: plain XML, one physical array with its array id and attributes:
-    /// &lt;ArraySetFile&gt;&lt;PhysicalArray ID="..."&gt;&lt;Attribute Name="..."&gt;value&lt;/Attribute&gt;...
-    /// </summary>
+    /// <summary>Writes the attributes of a sample into its ARR file (the format is described at <see cref="ARRFileReader"/>).</summary>
     public static class SampleFileUtilities
     {
-        /// <summary>The ARR beside the sample file, with its base name.</summary>
         public static string GetDefaultARRFilePath(string filePath)
         {
             return Path.ChangeExtension(filePath, ".ARR");
         }
 
-        /// <summary>Writes (or rewrites) the ARR of a sample with the array id read from the sample file.</summary>
+        /// <summary>
+        /// Replaces the UserAttributes of an existing ARR and keeps the rest of it; where there is none, writes a new
+        /// ArraySetFile with one PhysicalArray (GUID = the array id read from the sample file) and the UserAttributes.
+        /// </summary>
         public static void SaveAttributes(string filePath, string arrFilePath, Dictionary<string, string> attributes)
         {
+            XElement userAttributes = new XElement("UserAttributes", attributes.Select(pair =>
+                new XElement("UserAttribute", new XAttribute("Name", pair.Key), new XAttribute("Type", "String"), new XAttribute("Required", "false"),
+                    new XElement("UserAttributeValue", pair.Value ?? string.Empty))));
+
+            if (File.Exists(arrFilePath))
+            {
+                XDocument existing = XDocument.Load(arrFilePath);
+                XElement old = existing.Root.Element("UserAttributes");
+                if (old != null)
+                    old.ReplaceWith(userAttributes);
+                else
+                    existing.Root.Add(userAttributes);
+                existing.Save(arrFilePath);
+                return;
+            }
+
             string arrayType, fileId, arrayId;
             using (Stream stream = File.OpenRead(filePath))
             {
@@ -29,12 +46,12 @@ namespace TACLibrary.ARR
                 CalvinHelper.GetArrayInfo(data, out arrayType, out fileId, out arrayId);
             }
 
-            XElement array = new XElement("PhysicalArray");
-            if (arrayId != null)
-                array.SetAttributeValue("ID", arrayId);
-            foreach (KeyValuePair<string, string> pair in attributes)
-                array.Add(new XElement("Attribute", new XAttribute("Name", pair.Key), pair.Value ?? string.Empty));
-            new XDocument(new XElement("ArraySetFile", array)).Save(arrFilePath);
+            XElement array = new XElement("PhysicalArray", new XAttribute("Type", "affymetrix-calvin-array"));
+            array.SetAttributeValue("GUID", arrayId);
+            array.SetAttributeValue("ArrayName", Path.GetFileNameWithoutExtension(filePath));
+            XElement root = new XElement("ArraySetFile", new XAttribute("Type", "affymetrix-calvin-arraysetfile"), new XAttribute("Version", "1.0"),
+                new XAttribute("GUID", Guid.NewGuid().ToString()), new XElement("PhysicalArrays", array), userAttributes);
+            new XDocument(new XDeclaration("1.0", "utf-16", null), root).Save(arrFilePath);
         }
     }
 }
