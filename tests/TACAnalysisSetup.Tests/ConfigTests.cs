@@ -151,6 +151,19 @@ namespace TACAnalysisSetup.Tests
                 cancelled.StatusChanged += (s, e) => cts.Cancel();
                 Assert.ThrowsAny<OperationCanceledException>(() => cancelled.Download(ExampleType, new[] { name + ".slow" }));
                 Assert.Empty(Directory.GetFiles(lib, name + ".slow*"));
+
+                // the automatic download replaces the array config but keeps the user's saved algorithm settings
+                TACArrayConfig local = CopyExample("TAC-Download-Array");
+                local.Versions.RemoveAt(1);
+                local.AlgorithmSetting.Parameters["Summarization"].CurrentValue = "median";
+                ((CategoryParameter)local.AlgorithmSetting.Parameters["Background"]).Parameters[1].CurrentValue = "1.5";
+                local.Save();
+                LibraryDownloader.DownloadOrUpdateConfigurationFile("TAC-Download-Array");
+                TACArrayConfig updated = ConfigService.Instance.GetArrayConfig("TAC-Download-Array");
+                Assert.Equal(2, updated.Versions.Count);
+                Assert.Equal("median", updated.AlgorithmSetting.Parameters["Summarization"].CurrentValue);
+                Assert.Equal("1.5", ((CategoryParameter)updated.AlgorithmSetting.Parameters["Background"]).Parameters[1].CurrentValue);
+                Assert.False(updated.AlgorithmSetting.IsDefault());
             }
             finally
             {
@@ -159,7 +172,7 @@ namespace TACAnalysisSetup.Tests
             }
         }
 
-        /// <summary>Serves the small body for *.pgf, and a slow large body otherwise.</summary>
+        /// <summary>Serves the small body for *.pgf, the example array config for *.config, and a slow large body otherwise.</summary>
         private static void Serve(HttpListener listener, byte[] small)
         {
             while (listener.IsListening)
@@ -170,10 +183,12 @@ namespace TACAnalysisSetup.Tests
                 try
                 {
                     string path = context.Request.Url.AbsolutePath;
-                    if (path.EndsWith(".pgf"))
+                    byte[] body = path.EndsWith(".pgf") ? small
+                        : path.EndsWith(".config") ? File.ReadAllBytes(Path.Combine(NetAffxFolder(), ExampleType + ".config")) : null;
+                    if (body != null)
                     {
-                        context.Response.ContentLength64 = small.Length;
-                        context.Response.OutputStream.Write(small, 0, small.Length);
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
                     }
                     else
                     {

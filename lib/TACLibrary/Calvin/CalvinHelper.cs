@@ -166,6 +166,7 @@ namespace TACLibrary.Calvin
                         }
                         s.Write(column, 0, column.Length);
                     }
+                    Patch(s, setPointer);
                 }
                 File.Move(tempPath, path, true);
                 return true;

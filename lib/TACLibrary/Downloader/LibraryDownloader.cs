@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -41,16 +42,43 @@ namespace TACLibrary.Downloader
             return version.ProbesetSummarize.LibraryFiles.Where(f => !File.Exists(Path.Combine(libPath, f))).ToArray();
         }
 
-        /// <summary>Fetches &lt;arrayType&gt;.config into the library folder; on failure the local copy stays and the error is logged.</summary>
+        /// <summary>
+        /// Fetches &lt;arrayType&gt;.config into the library folder, keeping the current values of the local copy's algorithm
+        /// parameters (the user's saved settings); on failure the local copy stays and the error is logged.
+        /// </summary>
         public static void DownloadOrUpdateConfigurationFile(string arrayType)
         {
             try
             {
+                TACArrayConfig local = ConfigService.Instance.GetArrayConfig(arrayType);
                 new LibraryDownloader(CancellationToken.None).Download(arrayType, new[] { arrayType + TACArrayConfig.FileExtension });
+                TACArrayConfig downloaded = ConfigService.Instance.GetArrayConfig(arrayType);
+                if (local != null && local.AlgorithmSetting != null && downloaded.AlgorithmSetting != null)
+                {
+                    TACAlgorithmParameter[] localParameters = AllParameters(local.AlgorithmSetting.Parameters.Values).ToArray();
+                    foreach (TACAlgorithmParameter parameter in AllParameters(downloaded.AlgorithmSetting.Parameters.Values))
+                    {
+                        TACAlgorithmParameter kept = localParameters.FirstOrDefault(p => p.Key == parameter.Key);
+                        if (kept != null) { parameter.CurrentValue = kept.CurrentValue; }
+                    }
+                    downloaded.Save();
+                }
             }
             catch (Exception ex)
             {
                 Logger.LogException(ex);
+            }
+        }
+
+        private static IEnumerable<TACAlgorithmParameter> AllParameters(IEnumerable<TACAlgorithmParameter> parameters)
+        {
+            foreach (TACAlgorithmParameter parameter in parameters)
+            {
+                yield return parameter;
+                if (parameter is CategoryParameter category)
+                {
+                    foreach (TACAlgorithmParameter nested in AllParameters(category.Parameters)) { yield return nested; }
+                }
             }
         }
 

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using TACViewerLibrary;
 using TACResources.ViewModels;
 using TACLibrary;
 using TACLibrary.Config;

@@ -7,12 +7,14 @@ using TACLibrary.Analysis;
 using TACResources;
 using TACResources.Table;
 using TACResources.ViewModels;
+using TACViewerLibrary.Graph;
 using TACLibrary;
 using TACResources.ColorScale;
 using TACResources.Graph;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using TACResources.ColorScale.View;
 using System.Windows.Controls;
 
 namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage

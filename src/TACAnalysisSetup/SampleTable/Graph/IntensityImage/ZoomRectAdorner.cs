@@ -1,6 +1,7 @@
 using System.Windows.Documents;
 using System.Windows.Media;
 using TACResources;
+using TACResources.ColorScale.View;
 
 namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
 {
