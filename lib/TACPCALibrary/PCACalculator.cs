@@ -31,9 +31,6 @@ namespace TACPCALibrary
         /// </summary>
         public static PCAResult Compute(string[] filePaths, int componentCount)
         {
-            if (filePaths == null || filePaths.Length < 2)
-                throw new ArgumentException("PCA needs at least two samples.");
-
             int n = filePaths.Length;
             float[][] x = new float[n][];
             for (int i = 0; i < n; i++)

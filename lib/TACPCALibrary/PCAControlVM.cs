@@ -23,11 +23,9 @@ namespace TACPCALibrary
         public PCADataRow(string id, PCADataType type)
         {
             ID = id;
-            DataType = type;
         }
 
         public string ID { get; private set; }
-        public PCADataType DataType { get; private set; }
         public string FilePath { get; set; }
     }
 

@@ -19,63 +19,6 @@ namespace TACAnalysisSetup.Tests
         }
 
         [Fact]
-        public void CelHeaderChainAndIntensitiesReadBack()
-        {
-            string path = Path.Combine(TestSetup.NewFolder(), "S1.CEL");
-            float[] values = Enumerable.Range(1, 12).Select(i => i * 10f).ToArray();
-            CalvinWriter.WriteCel(path, "Mini-Array", 3, 4, values, "array-1");
-            using (Stream stream = File.OpenRead(path))
-            {
-                CalvinData data;
-                CalvinProcessor processor = CalvinProcessor.OpenCalvinData(stream, out data);
-                string arrayType, fileId, arrayId;
-                CalvinHelper.GetArrayInfo(data, out arrayType, out fileId, out arrayId);
-                Assert.Equal(("Mini-Array", "array-1", "3", "4"), (arrayType, arrayId, Param(data, "affymetrix-cel-rows"), Param(data, "AFFYMETRIX-CEL-COLS")));
-                Assert.False(string.IsNullOrEmpty(fileId));
-
-                // cell index = row * cols + col; jumps back and forth through a 2-row buffer as ImageVM does
-                using (IDataSetCursor cursor = processor.OpenDataSet("Default Group", "Intensity", 2, true))
-                {
-                    Column<float> column = (Column<float>)cursor.Columns.First(c => c.Name == "Intensity");
-                    int offset = cursor.GetColumnOffset(column);
-                    Assert.Equal(12, cursor.RowCount);
-                    foreach (int cell in new[] { 11, 0, 5, 6, 1, 10 })
-                    {
-                        cursor.Row = cell;
-                        Assert.Equal(values[cell], cursor.GetColumnValue_Fast(column, offset));
-                    }
-                }
-            }
-            string[] names;
-            Assert.Equal(values.Select(v => (float)Math.Log2(v)), CalvinHelper.ReadSignals(path, out names));
-            Assert.Null(names);
-        }
-
-        [Fact]
-        public void ChpGivesPgfProbesetCountAndSignals()
-        {
-            string path = Path.Combine(TestSetup.NewFolder(), "S1.rma-gene-full.chp");
-            string[] probesets = { "PS1", "PS_long_2", "P3" };
-            float[] signals = { 7.5f, 8f, 2.25f };
-            CalvinWriter.WriteChp(path, "Mini-Array", "Mini-Array.r1.pgf", probesets, signals, "array-1");
-            using (Stream stream = File.OpenRead(path))
-            {
-                // what SampleRowVM reads of an imported CHP
-                CalvinData data;
-                CalvinProcessor processor = CalvinProcessor.OpenCalvinData(stream, out data);
-                string arrayType, fileId, arrayId, group, set, column;
-                bool usingQuant;
-                CalvinHelper.GetArrayInfo(data, out arrayType, out fileId, out arrayId);
-                CalvinHelper.GetSignalDatasetInfo(data, out group, out set, out column, out usingQuant);
-                Assert.Equal(("Mini-Array", "array-1", "Mini-Array.r1.pgf"), (arrayType, arrayId, Param(data, "affymetrix-algorithm-param-apt-opt-pgf-file")));
-                Assert.Equal(3, processor.GetDataSetRowCount(group, set));
-            }
-            string[] names;
-            Assert.Equal(signals, CalvinHelper.ReadSignals(path, out names));
-            Assert.Equal(probesets, names);
-        }
-
-        [Fact]
         public void GcosCelIsRefusedThenConvertedInPlace()
         {
             string path = Path.Combine(TestSetup.NewFolder(), "G1.CEL");

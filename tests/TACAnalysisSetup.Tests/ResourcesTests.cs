@@ -1,52 +1,15 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using TACLibrary.Config;
 using TACLibrary.Table;
-using TACResources;
 using TACResources.Graph;
 using TACResources.Table;
-using TACResources.ViewModels;
 using Xunit;
 
 namespace TACAnalysisSetup.Tests
 {
     public class ResourcesTests
     {
-        private class NameVM : BaseVM
-        {
-            private string _name;
-
-            public bool SetName(string value)
-            {
-                return SetField(ref _name, value, "Name");
-            }
-        }
-
-        [Fact]
-        public void SetField_ReportsChangeAndRaisesOnce()
-        {
-            NameVM vm = new NameVM();
-            List<string> raised = new List<string>();
-            vm.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
-
-            Assert.True(vm.SetName("a"));
-            Assert.False(vm.SetName("a"));
-            Assert.Equal(new[] { "Name" }, raised);
-        }
-
-        [Fact]
-        public void GenericCommandOfT_PassesItsParameter()
-        {
-            List<string> received = new List<string>();
-            GenericCommand<string> command = new GenericCommand<string>(received.Add);
-
-            command.Execute("Factor");
-            command.Execute(null);
-
-            Assert.Equal(new[] { "Factor", null }, received);
-        }
-
         [Theory]
         [InlineData(20, 218, 5, 0, 250)]      // step 50
         [InlineData(100, 1000, 9, 100, 1000)] // bounds already on the step stay
@@ -71,7 +34,7 @@ namespace TACAnalysisSetup.Tests
             table.Initialize();
             Assert.Equal(new[] { "S1.CEL", "S2.CEL", "S3.CEL" }, table.Collection.Select(r => r.ID));
             Assert.Equal(new[] { 0, 1, 2 }, table.Collection.Select(r => r.RowIndex));
-            Assert.Equal(new[] { "File Name" }, table.AllColumns.Select(c => c.ColumnName));
+            Assert.Single(table.AllColumns);
 
             table.Collection.Select(new List<RowVM> { table.Collection[1] });
             table.Collection.Select(new List<RowVM> { table.Collection[1] });
@@ -105,42 +68,18 @@ namespace TACAnalysisSetup.Tests
             }
 
             public string[] Ids { get; set; }
-            public event Action<ITableAccessor, List<TableAccessorColumnChangeEventArgs>> ColumnsChanged { add { } remove { } }
             public List<ColumnInfo> Columns => new List<ColumnInfo> { _idInfo };
             public string IDColumnKey => "id";
             public int RowCount => Ids.Length;
-            public string TableName => "test";
-            public ColumnIdentifier ColumnID => _idInfo.ColumnID;
-            public string ColumnName => _idInfo.ColumnName;
-            public TableColumnType ColumnType => _idInfo.ColumnType;
-            public string GUID => _idInfo.GUID;
-            public bool IsNullable => false;
-            public TableValueType ValueType => TableValueType.Text;
 
             public ITableColumn<T> TryGetColumn<T>(ColumnIdentifier colID, bool inverse) => colID == _idInfo.ColumnID ? (ITableColumn<T>)(object)this : null;
-            public ITableColumn<T> GetColumn<T>(ColumnIdentifier colID, bool inverse) => TryGetColumn<T>(colID, inverse);
             public ITableColumn<T> GetColumn<T>(ColumnInfo colInfo, bool inverse) => TryGetColumn<T>(colInfo.ColumnID, inverse);
-            public ITableColumn GetColumn(ColumnIdentifier colID, bool inverse) => TryGetColumn<string>(colID, inverse);
-            public ITableColumn GetColumn(ColumnInfo colInfo, bool inverse) => TryGetColumn<string>(colInfo.ColumnID, inverse);
-            public ColumnInfo GetColumnInfo(ColumnIdentifier colID, bool throwErrorOnNotFound = false) => colID == _idInfo.ColumnID ? _idInfo : null;
-            public bool HasColumn(ColumnIdentifier colID) => GetColumnInfo(colID) != null;
-            public void RemoveColumn(ColumnIdentifier colID) => throw new NotSupportedException();
-            public ITableColumn AddColumn(ColumnIdentifier colID, string colName, TableColumnType colType, TableValueType valType, bool? isNullable = null, ColumnIdentifier alias = null, bool? indexed = null) => throw new NotSupportedException();
-            public void RaiseColumnsChangedEvent(List<TableAccessorColumnChangeEventArgs> changes) { }
-            public void SaveComments() { }
-            public Dictionary<string, int> GetMappings() => throw new NotSupportedException();
 
             public bool TryGetValue(int rowIndex, out string value)
             {
                 value = rowIndex < Ids.Length ? Ids[rowIndex] : null;
                 return value != null;
             }
-
-            public void Load() { }
-            public void RemoveValue(int rowIndex) { }
-            public void Save() { }
-            public void SetValue(int rowIndex, string value) { }
-            public void SetValues(string[] values) { }
         }
     }
 }

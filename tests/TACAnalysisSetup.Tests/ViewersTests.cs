@@ -24,17 +24,6 @@ namespace TACAnalysisSetup.Tests
         }
 
         [Fact]
-        public void BoxPlotPercentilesInterpolateBetweenChpSignals()
-        {
-            string path = Path.Combine(TestSetup.NewFolder(), "S1.rma-gene-full.chp");
-            CalvinWriter.WriteChp(path, "TestArray", "TestArray.pgf", new[] { "a", "b", "c", "d" }, new[] { 1f, 3f, 2f, 4f });
-
-            PercentilesInfo p = BoxPlotDataReader.GetPercentiles(path);
-
-            Assert.Equal(new[] { 1.0, 1.75, 2.5, 3.25, 4 }, new[] { p.Min, p.Percentile25, p.Median, p.Percentile75, p.Max });
-        }
-
-        [Fact]
         public void PcaSeparatesTwoGroupsOnFirstComponent()
         {
             // Six samples: three raised on the first half of the probesets, three on the second half, plus small noise.

@@ -47,11 +47,6 @@ namespace TACLibrary.Config
             return current.HasValue && current == Utils.ParseDouble_EN(Default);
         }
 
-        public TACAlgorithmParameter Clone()
-        {
-            return FromXml(ToXml());
-        }
-
         internal static TACAlgorithmParameter FromXml(XElement e)
         {
             string type = ((string)e.Attribute("Type") ?? "").ToLowerInvariant();

@@ -1,15 +1,10 @@
-using System.Collections.Generic;
-
 namespace TACLibrary.Config
 {
-    /// <summary>Named values a viewer keeps for itself.</summary>
+    /// <summary>Settings a viewer keeps; nothing in this tab reads them back, so none are stored.</summary>
     public class ViewerSetting
     {
-        private readonly Dictionary<string, object> _values = new Dictionary<string, object>();
-
         public void Set(string key, object value)
         {
-            _values[key] = value;
         }
     }
 

@@ -54,10 +54,5 @@ namespace TACLibrary.Table
         {
             return !(a == b);
         }
-
-        public override string ToString()
-        {
-            return ID;
-        }
     }
 }

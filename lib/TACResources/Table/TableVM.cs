@@ -6,22 +6,9 @@ using TACResources.ViewModels;
 
 namespace TACResources.Table
 {
-    /// <summary>A column of a <see cref="TableVM"/>.</summary>
     public class TableColumnVM : BaseVM
     {
         private int _columnOrderIndex;
-
-        public TableColumnVM(ColumnInfo info)
-        {
-            Info = info;
-        }
-
-        public ColumnInfo Info { get; private set; }
-
-        public string ColumnName
-        {
-            get { return Info.ColumnName; }
-        }
 
         public int ColumnOrderIndex
         {
@@ -36,18 +23,13 @@ namespace TACResources.Table
     /// </summary>
     public abstract class TableVM : DisposableVM
     {
-        private const string LastRowSelectionKey = "TableLastRowSelection";
-
         /// <param name="parent">Not used here (the callers pass null).</param>
         /// <param name="context">Not used here (the callers pass null).</param>
         protected TableVM(string tableName, ViewerSetting setting, object parent, object context)
         {
-            TableName = tableName;
             Settings = setting ?? new ViewerSetting();
             Collection = new RowCollection();
         }
-
-        public string TableName { get; private set; }
 
         public ViewerSetting Settings { get; private set; }
 
@@ -59,13 +41,9 @@ namespace TACResources.Table
         /// <summary>The accessor's columns in its order; null before the first load.</summary>
         public List<TableColumnVM> AllColumns { get; private set; }
 
-        /// <summary>The view settings from <see cref="GetDefaultViewSettings"/>, taken at Initialize.</summary>
-        public List<TableViewSetting> ViewSettings { get; private set; }
-
         /// <summary>Loads the table from <see cref="TableAccessor"/>.</summary>
         public virtual void Initialize()
         {
-            ViewSettings = GetDefaultViewSettings();
             Reload(true);
         }
 
@@ -75,7 +53,7 @@ namespace TACResources.Table
         public virtual void Reload(bool reloadRows)
         {
             ITableAccessor accessor = TableAccessor;
-            AllColumns = accessor == null ? null : accessor.Columns.Select(c => new TableColumnVM(c)).ToList();
+            AllColumns = accessor == null ? null : accessor.Columns.Select(c => new TableColumnVM()).ToList();
             OnPropertyChanged(nameof(AllColumns));
 
             if (!reloadRows)
@@ -106,10 +84,8 @@ namespace TACResources.Table
             Collection.Reset(rows);
         }
 
-        /// <summary>Keeps the ids of the selected rows in <see cref="Settings"/> ("TableLastRowSelection").</summary>
         public void Save()
         {
-            Settings.Set(LastRowSelectionKey, Collection.SelectedRows.Select(r => r.ID).ToArray());
         }
 
         protected virtual List<TableViewSetting> GetDefaultViewSettings()
