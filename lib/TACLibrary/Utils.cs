@@ -27,9 +27,6 @@ namespace TACLibrary
             return double.TryParse(s, NumberStyles.Float | NumberStyles.AllowThousands, EnglishCulture, out value) ? value : (double?)null;
         }
 
-        /// <summary>
-        /// Removes the prefix from the start of the text when the text starts with it.
-        /// </summary>
         public static bool TrimStart(string prefix, ref string text, StringComparison comparison)
         {
             if (text == null || !text.StartsWith(prefix, comparison))

@@ -55,9 +55,6 @@ namespace TACResources
         }
     }
 
-    /// <summary>
-    /// Event arguments carrying one object.
-    /// </summary>
     public class DatabindableEventArgs : EventArgs
     {
         public static new readonly DatabindableEventArgs Empty = new DatabindableEventArgs(null);

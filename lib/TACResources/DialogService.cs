@@ -50,7 +50,6 @@ namespace TACResources
         {
         }
 
-        /// <summary>Raised when <see cref="IsCancelling"/> changes.</summary>
         public event Action IsCancellingChanged;
 
         public bool IsBusy

@@ -38,7 +38,6 @@ namespace Affymetrix.Data.Calvin
         }
     }
 
-    /// <summary>A column whose cells are of type T.</summary>
     public class Column<T> : ColumnBase
     {
         internal Column(string name, int size, Func<byte[], int, T> read) : base(name, size)

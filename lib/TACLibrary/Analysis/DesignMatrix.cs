@@ -21,7 +21,6 @@ namespace TACLibrary.Analysis
         /// <summary>The level combination of each design column; null for a covariate column.</summary>
         public List<FactorLevelPair[]> ColumnPairs { get; private set; }
 
-        /// <summary>The attribute columns the design was made from.</summary>
         public TACAttributeColumn[] Columns { get; private set; }
 
         public int RowCount { get { return Values.GetLength(0); } }

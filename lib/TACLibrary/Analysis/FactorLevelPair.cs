@@ -12,7 +12,6 @@ namespace TACLibrary.Analysis
             Level = level;
         }
 
-        /// <summary>The attribute column name.</summary>
         public string Factor { get; private set; }
 
         public string Level { get; private set; }

@@ -2,7 +2,6 @@ using System;
 
 namespace TACResources.Graph
 {
-    /// <summary>A range of values on a graph axis.</summary>
     public class GraphRange
     {
         public GraphRange(double min, double max)

@@ -65,7 +65,6 @@ namespace TACResources.ViewModels
         /// <summary>True for OK/Yes, false for Cancel/No, null when closed otherwise.</summary>
         public bool? DialogResult { get; private set; }
 
-        /// <summary>Dispose this view model when its window has closed.</summary>
         public bool DisposeOnClosed { get; set; }
 
         protected abstract FrameworkElement CreateNewView();
