@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace TACLibrary
 {
-    /// <summary>
-    /// The samples of an analysis and their attributes: one row per sample, one column per attribute.
-    /// </summary>
     public class TACAttributeTable
     {
         public TACAttributeTable(int rowCount)

@@ -7,9 +7,6 @@ using TACLibrary.Calvin;
 
 namespace TACPCALibrary
 {
-    /// <summary>
-    /// The principal components of a set of samples.
-    /// </summary>
     public class PCAResult
     {
         /// <summary>Per sample, its score on each component.</summary>
@@ -19,9 +16,6 @@ namespace TACPCALibrary
         public double[] VarianceShares { get; set; }
     }
 
-    /// <summary>
-    /// Principal component analysis of sample files (no WPF).
-    /// </summary>
     public static class PCACalculator
     {
         /// <summary>

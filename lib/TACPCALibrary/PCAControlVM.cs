@@ -15,9 +15,6 @@ namespace TACPCALibrary
         Probe
     }
 
-    /// <summary>
-    /// One sample file of the PCA.
-    /// </summary>
     public class PCADataRow
     {
         public PCADataRow(string id, PCADataType type)
@@ -29,9 +26,6 @@ namespace TACPCALibrary
         public string FilePath { get; set; }
     }
 
-    /// <summary>
-    /// One sample's point on the PC1/PC2 plot.
-    /// </summary>
     public class PCAPoint
     {
         public string ID { get; set; }
@@ -44,9 +38,6 @@ namespace TACPCALibrary
         public int ShapeIndex { get; set; }
     }
 
-    /// <summary>
-    /// PCA of the table's sample files: PC1 against PC2, coloured and shaped by attribute columns.
-    /// </summary>
     public class PCAControlVM : DisposableVM
     {
         private TableVM _table;
@@ -95,7 +86,6 @@ namespace TACPCALibrary
         public string XAxisLabel { get; private set; }
         public string YAxisLabel { get; private set; }
 
-        /// <summary>Computes the PCA of the rows' files; raises <see cref="PCALoaded"/> when done.</summary>
         public void Load(RowVM[] rows, PCADataRow[] data, bool async)
         {
             int loadId = ++_loadId;
@@ -135,7 +125,6 @@ namespace TACPCALibrary
                 }, async);
         }
 
-        /// <summary>Re-reads the colour and shape attribute of every point.</summary>
         public void RefreshColorShapeLabel()
         {
             List<string> colorLevels, shapeLevels;

@@ -8,9 +8,6 @@ using System.Windows.Media;
 
 namespace TACPCALibrary
 {
-    /// <summary>
-    /// The PCA plot with its colour-by and shape-by choices (DataContext = <see cref="PCAControlVM"/>).
-    /// </summary>
     public partial class PCAControlView : UserControl
     {
         public PCAControlView()

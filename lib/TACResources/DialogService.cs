@@ -18,7 +18,6 @@ namespace TACResources
         Close
     }
 
-    /// <summary>Start folder of a file dialog.</summary>
     public enum FolderType
     {
         /// <summary>The library folder of the settings.</summary>

@@ -3,7 +3,6 @@ using System.Linq;
 
 namespace TACLibrary.Analysis
 {
-    /// <summary>A level of an attribute column (factor).</summary>
     public class FactorLevelPair
     {
         internal FactorLevelPair(string factor, string level)

@@ -9,7 +9,6 @@ using Affymetrix.Data.Calvin;
 
 namespace TACLibrary.Calvin
 {
-    /// <summary>Reads what TAC needs from Calvin (AGCC) CEL and CHP files; converts GCOS (XDA) CEL files.</summary>
     public static class CalvinHelper
     {
         private const string ChpDataType = "affymetrix-multi-data-type-analysis";

@@ -5,7 +5,6 @@ using System.Xml.Linq;
 
 namespace TACLibrary.Config
 {
-    /// <summary>What the algorithm settings dialog shows of a parameter.</summary>
     public interface IAlgorithmParameter
     {
         string Name { get; }
@@ -175,7 +174,6 @@ namespace TACLibrary.Config
         }
     }
 
-    /// <summary>The parameters the algorithm settings dialog shows.</summary>
     public class AlgorithmConfig
     {
         public List<IAlgorithmParameter> Parameters { get; private set; }

@@ -86,7 +86,6 @@ namespace TACLibrary.Config
         }
     }
 
-    /// <summary>How a version summarizes probesets: its methods and the library files it needs.</summary>
     public class ProbesetSummarize
     {
         public List<ProbesetSummarizeMethod> Methods { get; set; } = new List<ProbesetSummarizeMethod>();

@@ -8,7 +8,6 @@ namespace TACLibrary.Config
         }
     }
 
-    /// <summary>The saved layout of one table view.</summary>
     public class TableViewSetting
     {
     }

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 namespace TACLibrary.Table
 {
-    /// <summary>
-    /// A table of rows and typed columns that the table view models read.
-    /// </summary>
     public interface ITableAccessor
     {
         List<ColumnInfo> Columns { get; }

@@ -5,9 +5,6 @@ using TACLibrary.Calvin;
 
 namespace TACResources.IO
 {
-    /// <summary>
-    /// Reads the box plot values of a CEL or CHP file (no WPF).
-    /// </summary>
     public static class BoxPlotDataReader
     {
         /// <summary>

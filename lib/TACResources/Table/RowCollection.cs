@@ -7,7 +7,6 @@ using TACResources.ViewModels;
 
 namespace TACResources.Table
 {
-    /// <summary>One row of a <see cref="TableVM"/>: its index in the table accessor and its id.</summary>
     public class RowVM : BaseVM
     {
         private bool _isSelected;

@@ -41,7 +41,6 @@ namespace TACResources.Table
         /// <summary>The accessor's columns in its order; null before the first load.</summary>
         public List<TableColumnVM> AllColumns { get; private set; }
 
-        /// <summary>Loads the table from <see cref="TableAccessor"/>.</summary>
         public virtual void Initialize()
         {
             Reload(true);

@@ -6,7 +6,6 @@ using System.Windows.Input;
 
 namespace TACResources.ViewModels
 {
-    /// <summary>How a dialog's window looks and which buttons close it.</summary>
     public class DialogWindowOptions
     {
         public DialogWindowOptions()

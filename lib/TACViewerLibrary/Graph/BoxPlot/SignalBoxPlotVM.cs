@@ -7,18 +7,12 @@ using TACResources.ViewModels;
 
 namespace TACViewerLibrary.Graph.BoxPlot
 {
-    /// <summary>
-    /// One box of the plot: a sample and its percentiles.
-    /// </summary>
     public class SignalBox
     {
         public string Label { get; set; }
         public PercentilesInfo Percentiles { get; set; }
     }
 
-    /// <summary>
-    /// Box plot of the signals of the table's samples, one box per row.
-    /// </summary>
     public class SignalBoxPlotVM : DisposableVM
     {
         private TableVM _table;
