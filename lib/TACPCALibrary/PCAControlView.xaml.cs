@@ -1,10 +1,10 @@
 using System;
 using System.ComponentModel;
-using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using TACResources;
 
 namespace TACPCALibrary
 {
@@ -67,18 +67,18 @@ namespace TACPCALibrary
             Pen zeroPen = new Pen(Brushes.LightGray, 1);
             if (xMin < 0 && xMax > 0) dc.DrawLine(zeroPen, new Point(toX(0), plot.Top), new Point(toX(0), plot.Bottom));
             if (yMin < 0 && yMax > 0) dc.DrawLine(zeroPen, new Point(plot.Left, toY(0)), new Point(plot.Right, toY(0)));
-            DrawText(dc, xMin.ToString("G3"), new Point(plot.Left, plot.Bottom + 4), 0);
-            DrawText(dc, xMax.ToString("G3"), new Point(plot.Right - 30, plot.Bottom + 4), 0);
-            DrawText(dc, yMax.ToString("G3"), new Point(4, plot.Top), 0);
-            DrawText(dc, yMin.ToString("G3"), new Point(4, plot.Bottom - 14), 0);
-            DrawText(dc, _vm.XAxisLabel, new Point(plot.Left + plot.Width / 2 - 40, plot.Bottom + 24), 0);
-            DrawText(dc, _vm.YAxisLabel, new Point(20, plot.Top + plot.Height / 2 + 40), -90);
+            ResourceUtils.DrawText(dc, this, xMin.ToString("G3"), new Point(plot.Left, plot.Bottom + 4), 0);
+            ResourceUtils.DrawText(dc, this, xMax.ToString("G3"), new Point(plot.Right - 30, plot.Bottom + 4), 0);
+            ResourceUtils.DrawText(dc, this, yMax.ToString("G3"), new Point(4, plot.Top), 0);
+            ResourceUtils.DrawText(dc, this, yMin.ToString("G3"), new Point(4, plot.Bottom - 14), 0);
+            ResourceUtils.DrawText(dc, this, _vm.XAxisLabel, new Point(plot.Left + plot.Width / 2 - 40, plot.Bottom + 24), 0);
+            ResourceUtils.DrawText(dc, this, _vm.YAxisLabel, new Point(20, plot.Top + plot.Height / 2 + 40), -90);
 
             foreach (PCAPoint p in _vm.Points)
             {
                 Point c = new Point(toX(p.X), toY(p.Y));
                 DrawMarker(dc, c, p.ColorIndex, p.ShapeIndex);
-                DrawText(dc, p.ID, new Point(c.X + Radius + 2, c.Y - 8), 0);
+                ResourceUtils.DrawText(dc, this, p.ID, new Point(c.X + Radius + 2, c.Y - 8), 0);
             }
 
             // Legends: colour levels, then shape levels.
@@ -87,13 +87,13 @@ namespace TACPCALibrary
             for (int i = 0; i < _vm.ColorLevels.Count; i++, y += 18)
             {
                 DrawMarker(dc, new Point(x, y + 8), i, -1);
-                DrawText(dc, _vm.ColorLevels[i], new Point(x + 12, y), 0);
+                ResourceUtils.DrawText(dc, this, _vm.ColorLevels[i], new Point(x + 12, y), 0);
             }
             y += 10;
             for (int i = 0; i < _vm.ShapeLevels.Count; i++, y += 18)
             {
                 DrawMarker(dc, new Point(x, y + 8), -1, i);
-                DrawText(dc, _vm.ShapeLevels[i], new Point(x + 12, y), 0);
+                ResourceUtils.DrawText(dc, this, _vm.ShapeLevels[i], new Point(x + 12, y), 0);
             }
         }
 
@@ -128,15 +128,6 @@ namespace TACPCALibrary
                 ctx.PolyLineTo(points.Skip(1).ToArray(), true, false);
             }
             return g;
-        }
-
-        private void DrawText(DrawingContext dc, string text, Point origin, double angle)
-        {
-            FormattedText ft = new FormattedText(text ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                new Typeface("Segoe UI"), 11, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            if (angle != 0) dc.PushTransform(new RotateTransform(angle, origin.X, origin.Y));
-            dc.DrawText(ft, origin);
-            if (angle != 0) dc.Pop();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 
@@ -6,6 +7,16 @@ namespace TACResources
 {
     public static class ResourceUtils
     {
+        /// <summary>Draws the text in black 11 px Segoe UI at origin, rotated about it by angle degrees.</summary>
+        public static void DrawText(DrawingContext dc, Visual visual, string text, Point origin, double angle)
+        {
+            FormattedText ft = new FormattedText(text ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface("Segoe UI"), 11, Brushes.Black, VisualTreeHelper.GetDpi(visual).PixelsPerDip);
+            if (angle != 0) dc.PushTransform(new RotateTransform(angle, origin.X, origin.Y));
+            dc.DrawText(ft, origin);
+            if (angle != 0) dc.Pop();
+        }
+
         /// <summary>The first visual descendant of type T (depth first), or null.</summary>
         public static T FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using TACResources;
 
 namespace TACViewerLibrary.Graph.BoxPlot
 {
@@ -54,9 +55,9 @@ namespace TACViewerLibrary.Graph.BoxPlot
             for (double v = min; v <= max; v += step)
             {
                 dc.DrawLine(gridPen, new Point(plot.Left, toY(v)), new Point(plot.Right, toY(v)));
-                DrawText(dc, v.ToString(CultureInfo.CurrentCulture), new Point(plot.Left - 24, toY(v) - 7), 0);
+                ResourceUtils.DrawText(dc, this, v.ToString(CultureInfo.CurrentCulture), new Point(plot.Left - 24, toY(v) - 7), 0);
             }
-            DrawText(dc, _vm.AxisTitle, new Point(4, plot.Top + plot.Height / 2 + 40), -90);
+            ResourceUtils.DrawText(dc, this, _vm.AxisTitle, new Point(4, plot.Top + plot.Height / 2 + 40), -90);
 
             double slot = plot.Width / _vm.Boxes.Count;
             double half = Math.Min(20, slot * 0.3);
@@ -71,17 +72,8 @@ namespace TACViewerLibrary.Graph.BoxPlot
                 dc.DrawLine(axisPen, new Point(x - half / 2, toY(p.Min)), new Point(x + half / 2, toY(p.Min)));
                 dc.DrawRectangle(boxFill, axisPen, new Rect(new Point(x - half, toY(p.Percentile75)), new Point(x + half, toY(p.Percentile25))));
                 dc.DrawLine(medianPen, new Point(x - half, toY(p.Median)), new Point(x + half, toY(p.Median)));
-                DrawText(dc, _vm.Boxes[i].Label, new Point(x - 4, plot.Bottom + 6), 60);
+                ResourceUtils.DrawText(dc, this, _vm.Boxes[i].Label, new Point(x - 4, plot.Bottom + 6), 60);
             }
-        }
-
-        private void DrawText(DrawingContext dc, string text, Point origin, double angle)
-        {
-            FormattedText ft = new FormattedText(text ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                new Typeface("Segoe UI"), 11, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            if (angle != 0) dc.PushTransform(new RotateTransform(angle, origin.X, origin.Y));
-            dc.DrawText(ft, origin);
-            if (angle != 0) dc.Pop();
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using TACResources;
 
 namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
 {
@@ -45,25 +46,16 @@ namespace TACAnalysisSetup.SampleTable.Graph.SignalHistogram
             var axisPen = new Pen(Brushes.Black, 1);
             drawingContext.DrawLine(axisPen, new Point(left, top), new Point(left, top + height));
             drawingContext.DrawLine(axisPen, new Point(left, top + height), new Point(RenderSize.Width, top + height));
-            DrawText(drawingContext, max.ToString("0.##", CultureInfo.CurrentCulture), new Point(4, top), 0);
-            DrawText(drawingContext, "0", new Point(4, top + height - 14), 0);
+            ResourceUtils.DrawText(drawingContext, this, max.ToString("0.##", CultureInfo.CurrentCulture), new Point(4, top), 0);
+            ResourceUtils.DrawText(drawingContext, this, "0", new Point(4, top + height - 14), 0);
 
             for (int i = 0; i < values.Length; i++)
             {
                 double barHeight = Math.Max(0, values[i]) / max * height;
                 double x = left + slot * i;
                 drawingContext.DrawRectangle(brush, pen, new Rect(x + slot * 0.15, top + height - barHeight, slot * 0.7, barHeight));
-                DrawText(drawingContext, i < categories.Length ? categories[i] : null, new Point(x + slot / 2 - 4, top + height + 6), 60);
+                ResourceUtils.DrawText(drawingContext, this, i < categories.Length ? categories[i] : null, new Point(x + slot / 2 - 4, top + height + 6), 60);
             }
-        }
-
-        private void DrawText(DrawingContext drawingContext, string text, Point origin, double angle)
-        {
-            var formattedText = new FormattedText(text ?? string.Empty, CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
-                new Typeface("Segoe UI"), 11, Brushes.Black, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            if (angle != 0) drawingContext.PushTransform(new RotateTransform(angle, origin.X, origin.Y));
-            drawingContext.DrawText(formattedText, origin);
-            if (angle != 0) drawingContext.Pop();
         }
 
         public SignalHistogramControl() : base()
