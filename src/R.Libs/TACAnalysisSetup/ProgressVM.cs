@@ -123,7 +123,7 @@ namespace TACAnalysisSetup
 
                 if (seconds != null && seconds.Value > 0)
                 {
-                    Remaining = TimeSpan.FromSeconds(seconds.Value);
+                    Remaining = TimeSpan.FromSeconds(seconds.Value) + Elapsed.Elapsed;
                     return;
                 }
             }

@@ -26,6 +26,7 @@ namespace TACAnalysisSetup.AlgorithmSettings
                 if (_selectedParameter == value) return;
                 _selectedParameter = value;
                 OnPropertyChanged("SelectedParameter", "HasContent");
+                if (_selectedParameter != null) _selectedParameter.Verify(false);
 
                 var error = OnVerify();
                 if (Error != error)

@@ -33,6 +33,8 @@ namespace TACAnalysisSetup.AlgorithmSettings
         {
             if (Required && string.IsNullOrWhiteSpace(_currentValue))
                 return "Enter a value";
+            if (string.IsNullOrWhiteSpace(_currentValue))
+                return null;
 
             return Validate();
         }

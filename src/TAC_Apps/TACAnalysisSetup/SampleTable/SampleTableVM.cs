@@ -443,8 +443,10 @@ namespace TACAnalysisSetup.SampleTable
             {
                 if (Rows[0].ArrayType != CurrentArrayType)
                 {
+                    var arrayType = CurrentArrayType;
                     Rows.Clear();
                     Rows.Refresh();
+                    CurrentArrayType = arrayType;
                 }
             }
 

@@ -261,6 +261,9 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
             return result;
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public unsafe static ImageSource CreateImageSource(float[,] data, FloatColorMap colorMap)
         {
             int width = data.GetLength(1);
@@ -289,11 +292,13 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
                 }
                 bmp.UnlockBits(data0);
 
+                IntPtr hBitmap = bmp.GetHbitmap();
                 imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(
-                   bmp.GetHbitmap(),
+                   hBitmap,
                    IntPtr.Zero,
                    Int32Rect.Empty,
                    BitmapSizeOptions.FromEmptyOptions());
+                DeleteObject(hBitmap);
             }
 
             imageSource.Freeze();

@@ -129,6 +129,8 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
                     celZoomWidth = dialog.CELWidth - xStart;
                 if (yStart + celZoomHeight > dialog.CELHeight)
                     celZoomHeight = dialog.CELHeight - yStart;
+                if (celZoomWidth <= 0 || celZoomHeight <= 0)
+                    return;
 
                 double ratioX = _scrollViewer.ViewportWidth / celZoomWidth;
                 double ratioY = _scrollViewer.ViewportHeight / celZoomHeight;
