@@ -31,10 +31,8 @@ namespace TACAnalysisSetup.AlgorithmSettings
 
         protected override string OnVerify()
         {
-            if (Required && string.IsNullOrWhiteSpace(_currentValue))
-                return "Enter a value";
             if (string.IsNullOrWhiteSpace(_currentValue))
-                return null;
+                return Required ? "Enter a value" : null;
 
             return Validate();
         }

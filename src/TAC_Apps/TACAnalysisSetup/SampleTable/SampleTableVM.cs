@@ -446,7 +446,8 @@ namespace TACAnalysisSetup.SampleTable
                     var arrayType = CurrentArrayType;
                     Rows.Clear();
                     Rows.Refresh();
-                    CurrentArrayType = arrayType;
+                    _currentArrayType = arrayType;
+                    OnPropertyChanged("CurrentArrayType");
                 }
             }
 
