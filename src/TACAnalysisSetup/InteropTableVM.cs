@@ -57,7 +57,7 @@ namespace TACAnalysisSetup
 
         private void This_SelectionChanged(object sender, EventArgs e)
         {
-            SyncSelection2();
+            SyncSelectionToSampleTable();
         }
 
         public string GetFilePath(int rowIndex)
@@ -113,7 +113,7 @@ namespace TACAnalysisSetup
             _ignoreSelectionChanged = false;
         }
 
-        private void SyncSelection2()
+        private void SyncSelectionToSampleTable()
         {
             if (_sampleTable == null || _sampleTable.Rows.Count != Collection.Count || _ignoreSelectionChanged)
                 return;

@@ -20,8 +20,8 @@ namespace TACAnalysisSetup
         private bool _autoScroll = true;
         private bool _ignoreScrollChangedEvent;
 
-        private DateTime _dateTime = DateTime.MinValue;
-        private TimeSpan _timeSpan = TimeSpan.FromMilliseconds(1000);
+        private DateTime _lastAutoScrollTime = DateTime.MinValue;
+        private TimeSpan _autoScrollGracePeriod = TimeSpan.FromMilliseconds(1000);
 
         private ScrollViewer GetScrollViewer()
         {
@@ -40,7 +40,7 @@ namespace TACAnalysisSetup
 
         private void _sv_ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
-            if (_sv != null && !_ignoreScrollChangedEvent && DateTime.Now - _dateTime > _timeSpan)
+            if (_sv != null && !_ignoreScrollChangedEvent && DateTime.Now - _lastAutoScrollTime > _autoScrollGracePeriod)
             {
                 if (_sv.ScrollableHeight > 0)
                 {
@@ -57,7 +57,7 @@ namespace TACAnalysisSetup
             {
                 if (_autoScroll)
                 {
-                    _dateTime = DateTime.Now;
+                    _lastAutoScrollTime = DateTime.Now;
                     _ignoreScrollChangedEvent = true;
                     this.ScrollIntoView(this.Items[this.Items.Count - 1]);
                     _ignoreScrollChangedEvent = false;

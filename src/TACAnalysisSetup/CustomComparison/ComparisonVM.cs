@@ -113,20 +113,20 @@ namespace TACAnalysisSetup.CustomComparison
             TACAttributeColumn attributeColumn1 = attributeTable.Columns.First(c => c.ColumnName == comparison.Selection1.Factor.Name);
             TACAttributeColumn attributeColumn2 = attributeTable.Columns.First(c => c.ColumnName == comparison.Selection3.Factor.Name);
 
-            Contrast srcContrastMatrix = ContrastMatrixHelper.CreateSubContrast(contrastMatrix, designMatrix, factorLevelPairDict,
+            Contrast srcContrast = ContrastMatrixHelper.CreateSubContrast(contrastMatrix, designMatrix, factorLevelPairDict,
                 comparison.Selection1.Level, comparison.Selection2.Level, comparison.Selection3.Level, attributeColumn1, attributeColumn2, subgroup);
-            if (srcContrastMatrix == null)
+            if (srcContrast == null)
                 return null;
-            Contrast desContrastMatrix = ContrastMatrixHelper.CreateSubContrast(contrastMatrix, designMatrix, factorLevelPairDict,
+            Contrast desContrast = ContrastMatrixHelper.CreateSubContrast(contrastMatrix, designMatrix, factorLevelPairDict,
                 comparison.Selection1.Level, comparison.Selection2.Level, comparison.Selection4.Level, attributeColumn1, attributeColumn2, subgroup);
-            if (desContrastMatrix == null)
+            if (desContrast == null)
                 return null;
-            srcContrastMatrix.InternalSubContrast = true;
-            desContrastMatrix.InternalSubContrast = true;
+            srcContrast.InternalSubContrast = true;
+            desContrast.InternalSubContrast = true;
 
             return ContrastMatrixHelper.CreateInteractionContrast(contrastMatrix, designMatrix, factorLevelPairDict,
                 comparison.Selection1.Level, comparison.Selection2.Level, comparison.Selection3.Level, comparison.Selection4.Level,
-                srcContrastMatrix, desContrastMatrix, comparison.Selection1.Factor.Name, comparison.Selection3.Factor.Name, subgroup);
+                srcContrast, desContrast, comparison.Selection1.Factor.Name, comparison.Selection3.Factor.Name, subgroup);
         }
     }
 }

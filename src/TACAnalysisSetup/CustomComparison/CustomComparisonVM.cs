@@ -75,7 +75,7 @@ namespace TACAnalysisSetup.CustomComparison
             
             foreach (var q in Questions)
             {
-                q.Initalize();
+                q.Initialize();
             }
 
             //Generate predefined comparisons
@@ -147,20 +147,20 @@ namespace TACAnalysisSetup.CustomComparison
             FactorColumnVM factor1Col, FactorColumnVM factor2Col, bool createInteraction,
             ContrastMatrix contrastMatrix, DesignMatrix designMatrix, FactorLevelPairDictionary factorLevelPairDict, TACAttributeTable attributeTable)
         {
-            var factor1 = factor1Col.Levels;
-            var factor2 = factor2Col.Levels;
+            var factor1Levels = factor1Col.Levels;
+            var factor2Levels = factor2Col.Levels;
 
-            for (int i = 0; i < factor1.Count; i++)
+            for (int i = 0; i < factor1Levels.Count; i++)
             {
-                for (int j = i + 1; j < factor1.Count; j++)
+                for (int j = i + 1; j < factor1Levels.Count; j++)
                 {
-                    var factor1Level1 = factor1[i];
-                    var factor1Level2 = factor1[j];
+                    var factor1Level1 = factor1Levels[i];
+                    var factor1Level2 = factor1Levels[j];
                     List<ComparisonDataVM> comparisonsGroup1 = new List<ComparisonDataVM>();
 
-                    for (int k = 0; k < factor2.Count; k++)
+                    for (int k = 0; k < factor2Levels.Count; k++)
                     {
-                        var factor2Level1 = factor2[k];
+                        var factor2Level1 = factor2Levels[k];
                         var comparisonData = new ComparisonDataVM();
                         comparisonData.Groups = new FactorLevelVM[] { factor2Level1 };
                         comparisonData.Selection1 = factor1Level1;
@@ -336,21 +336,21 @@ namespace TACAnalysisSetup.CustomComparison
             //Add subcontrasts
             foreach (var contrast in contrastMatrix.Contrasts.Where(c => c.ContrastType == ContrastType.SumOfContrast).ToList())
             {
-                AddSubContrastIfNeccessary(contrastMatrix, contrast.SubContrast1);
-                AddSubContrastIfNeccessary(contrastMatrix, contrast.SubContrast2);
+                AddSubContrastIfNecessary(contrastMatrix, contrast.SubContrast1);
+                AddSubContrastIfNecessary(contrastMatrix, contrast.SubContrast2);
             }
         }
 
-        private void AddSubContrastIfNeccessary(ContrastMatrix contrastMatrix, Contrast subcontrast)
+        private void AddSubContrastIfNecessary(ContrastMatrix contrastMatrix, Contrast subcontrast)
         {
             if (!subcontrast.InternalSubContrast)
                 return;
 
             //Reuse existing contrast if possible
-            Contrast existingContraast = FindExistingContrast(contrastMatrix, subcontrast);
-            if (existingContraast != null)
+            Contrast existingContrast = FindExistingContrast(contrastMatrix, subcontrast);
+            if (existingContrast != null)
             {
-                subcontrast.ContrastIndexReference = existingContraast.ContrastIndex;
+                subcontrast.ContrastIndexReference = existingContrast.ContrastIndex;
                 return;
             }
             

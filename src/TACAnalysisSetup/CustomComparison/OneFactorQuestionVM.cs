@@ -30,7 +30,7 @@ namespace TACAnalysisSetup.CustomComparison
             _pairwiseColumn = pairwiseColumn;
         }
 
-        public override void Initalize()
+        public override void Initialize()
         {
             if (string.IsNullOrEmpty(_pairwiseColumn))
             {

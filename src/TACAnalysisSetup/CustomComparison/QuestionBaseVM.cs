@@ -18,7 +18,7 @@ namespace TACAnalysisSetup.CustomComparison
 
         private readonly CustomComparisonVM _mainVM;
 
-        public abstract void Initalize();
+        public abstract void Initialize();
 
         public ICommand AddCommand { get; private set; }
         
@@ -78,7 +78,7 @@ namespace TACAnalysisSetup.CustomComparison
         {
             Verify();
 
-            var error = (string)null;
+            string error = null;
 
             if (IsEmpty)
             {
@@ -127,14 +127,14 @@ namespace TACAnalysisSetup.CustomComparison
                 columns.Add(_attributeTable.ColumnDict[comparisonData.Selection4.Factor.Name]);
             }
 
-            var fActorLevelDict = new TACLibrary.Analysis.FactorLevelPairDictionary();
+            var factorLevelDict = new TACLibrary.Analysis.FactorLevelPairDictionary();
 
-            var designMatrix = DesignMatrixHelper.GenerateDesignMatrix(_attributeTable, columns.ToArray(), fActorLevelDict);
+            var designMatrix = DesignMatrixHelper.GenerateDesignMatrix(_attributeTable, columns.ToArray(), factorLevelDict);
 
             var contrastMatrix = new ContrastMatrix(designMatrix);
 
             var contrast = ComparisonVM.CreateContrast(comparisonData, contrastMatrix, designMatrix,
-                fActorLevelDict, _attributeTable);
+                factorLevelDict, _attributeTable);
 
             if (contrast == null)
             {

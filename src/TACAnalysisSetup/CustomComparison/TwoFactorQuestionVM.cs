@@ -40,7 +40,7 @@ namespace TACAnalysisSetup.CustomComparison
 
         private readonly string _pairwiseColumn;
 
-        public override void Initalize()
+        public override void Initialize()
         {
             if (string.IsNullOrEmpty(_pairwiseColumn))
             {
