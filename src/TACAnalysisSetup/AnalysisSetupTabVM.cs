@@ -216,16 +216,16 @@ namespace TACAnalysisSetup
 				string configValue = ConfigService.Instance.GetConfigValue("ReanalyzeData");
 				if (configValue != null)
 				{
-					ConfigService.Instance.SetConfigValue("ReanalyzeData", (string)null);
+					ConfigService.Instance.SetConfigValue("ReanalyzeData", null);
 					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
 					{
-						OnReanalzye(configValue);
+						OnReanalyze(configValue);
 					}), DispatcherPriority.Normal);
 				}
 			}
 		}
 
-		private void OnReanalzye(string payloadString)
+		private void OnReanalyze(string payloadString)
 		{
 			if (!DialogService.Instance.IsBusy && !IsRunning)
 			{
@@ -406,7 +406,7 @@ namespace TACAnalysisSetup
 
 		private string CheckForError()
 		{
-			char outChar = '\0';
+			char illegalChar = '\0';
 			if (Table.Rows.Count == 0)
 			{
 				return null;
@@ -473,9 +473,9 @@ namespace TACAnalysisSetup
 				{
 					randomFactorCount++;
 				}
-				if (!Utils.CheckForIllegalCharacter(column.ColumnName, ref outChar))
+				if (!Utils.CheckForIllegalCharacter(column.ColumnName, ref illegalChar))
 				{
-					return string.Format("The column \"{0}\" contains illegal character {1}.", column.ColumnName, outChar);
+					return string.Format("The column \"{0}\" contains illegal character {1}.", column.ColumnName, illegalChar);
 				}
 			}
 			if (randomFactorCount > 0 && Table.CurrentFileType == SampleFileType.CHP)
@@ -514,18 +514,18 @@ namespace TACAnalysisSetup
 			if ((Table.CurrentAnalysisType == TACLibrary.AnalysisType.AlternativeSplicing || Table.CurrentAnalysisType == TACLibrary.AnalysisType.ANOVA) && columns.Where((AttributeColumnVM c) => c.ColumnType == TACAttributeColumnType.Covariate).ToList().Count >= 1)
 			{
 				List<AttributeColumnVM> covariateColumns = columns.Where((AttributeColumnVM c) => c.ColumnType == TACAttributeColumnType.Covariate).ToList();
-				foreach (AttributeColumnVM attr2 in covariateColumns)
+				foreach (AttributeColumnVM covariateColumn in covariateColumns)
 				{
-					foreach (SampleRowVM row2 in Table.Rows)
+					foreach (SampleRowVM row in Table.Rows)
 					{
-						string value = row2[attr2];
+						string value = row[covariateColumn];
 						if (string.IsNullOrWhiteSpace(value))
 						{
-							return $"The column \"{attr2.ColumnName}\" must have values for all files.";
+							return $"The column \"{covariateColumn.ColumnName}\" must have values for all files.";
 						}
 						if (!float.TryParse(value, out var _))
 						{
-							return $"The column \"{attr2.ColumnName}\" must contain only numeric values.";
+							return $"The column \"{covariateColumn.ColumnName}\" must contain only numeric values.";
 						}
 					}
 				}
@@ -534,22 +534,22 @@ namespace TACAnalysisSetup
 			{
 				return "Result Name is not specified";
 			}
-			if (!Utils.CheckForIllegalCharacter(ResultName, ref outChar, Utils.GetStrictIllegalCharacters()))
+			if (!Utils.CheckForIllegalCharacter(ResultName, ref illegalChar, Utils.GetStrictIllegalCharacters()))
 			{
-				return string.Format("Result Name contains illegal character '{0}'", outChar);
+				return string.Format("Result Name contains illegal character '{0}'", illegalChar);
 			}
 			if (string.IsNullOrWhiteSpace(OutputFolder))
 			{
 				return "Output folder is not specified";
 			}
-			if (!Utils.CheckForIllegalCharacter(OutputFolder, ref outChar, new HashSet<char>
+			if (!Utils.CheckForIllegalCharacter(OutputFolder, ref illegalChar, new HashSet<char>
 			{
 				'~',
 				'&',
 				'^'
 			}))
 			{
-				return string.Format("Output Folder contains illegal character '{0}'", outChar);
+				return string.Format("Output Folder contains illegal character '{0}'", illegalChar);
 			}
 			return null;
 		}
@@ -594,9 +594,9 @@ namespace TACAnalysisSetup
 				return true;
 			}
 			bool differs = false;
-			foreach (SampleRowVM row2 in Table.Rows)
+			foreach (SampleRowVM row in Table.Rows)
 			{
-				if (row2.PGFFileName != pgfFileName)
+				if (row.PGFFileName != pgfFileName)
 				{
 					differs = true;
 					break;
@@ -627,7 +627,7 @@ namespace TACAnalysisSetup
 
 		private bool EnsureNoErrorBeforeRunningAnalysis(bool checkForFactorColumn, out TACAttributeTable table, out string outputFolder, out List<int> originalOrders)
 		{
-			char outChar = '\0';
+			char illegalChar = '\0';
 			table = null;
 			outputFolder = null;
 			originalOrders = null;
@@ -678,9 +678,9 @@ namespace TACAnalysisSetup
 					foreach (AttributeColumnVM attributeColumnVM in columns)
 					{
 						string value = sampleRowVM[attributeColumnVM];
-						if (!string.IsNullOrEmpty(value) && !Utils.CheckForIllegalCharacter(value, ref outChar))
+						if (!string.IsNullOrEmpty(value) && !Utils.CheckForIllegalCharacter(value, ref illegalChar))
 						{
-							throw new Exception($"The file \"{sampleRowVM.FileName}\" and column \"{attributeColumnVM.ColumnName}\" contain illegal character {outChar}.");
+							throw new Exception($"The file \"{sampleRowVM.FileName}\" and column \"{attributeColumnVM.ColumnName}\" contain illegal character {illegalChar}.");
 						}
 					}
 				}
@@ -718,7 +718,7 @@ namespace TACAnalysisSetup
 				{
 					using (ConfigArrayTypeDialogVM configArrayTypeDialogVM = new ConfigArrayTypeDialogVM(Table.CurrentArrayConfig, Table.CurrentVersion, Table.CurrentAnalysisType))
 					{
-						bool? dialogResult = ((DialogVM)configArrayTypeDialogVM).ShowDialog();
+						bool? dialogResult = configArrayTypeDialogVM.ShowDialog();
 						if (dialogResult.HasValue && dialogResult == true)
 						{
 							configArrayTypeDialogVM.Save();
@@ -802,7 +802,7 @@ namespace TACAnalysisSetup
 			finally
 			{
 				IsRunning = false;
-				ConfigService.Instance.SetConfigValue("ReanalyzeData", (string)null);
+				ConfigService.Instance.SetConfigValue("ReanalyzeData", null);
 				StartReanalyzeCheckThread();
 			}
 		}
@@ -817,9 +817,9 @@ namespace TACAnalysisSetup
 				FactorLevelPairDictionary factorLevelDict = new FactorLevelPairDictionary();
 				if (Table.CurrentAnalysisType == TACLibrary.AnalysisType.ANOVA || Table.CurrentAnalysisType == TACLibrary.AnalysisType.AlternativeSplicing)
 				{
-					TACAttributeColumn[] fixeds = table.Columns.Where((TACAttributeColumn a) => a.ColumnType == TACAttributeColumnType.Factor).ToArray();
-					designMatrix = DesignMatrixHelper.GenerateDesignMatrix(table, fixeds, factorLevelDict);
-					contrastMatrix = ContrastMatrixHelper.GenerateContrastMatrix(designMatrix, table, fixeds, factorLevelDict);
+					TACAttributeColumn[] factorColumns = table.Columns.Where((TACAttributeColumn a) => a.ColumnType == TACAttributeColumnType.Factor).ToArray();
+					designMatrix = DesignMatrixHelper.GenerateDesignMatrix(table, factorColumns, factorLevelDict);
+					contrastMatrix = ContrastMatrixHelper.GenerateContrastMatrix(designMatrix, table, factorColumns, factorLevelDict);
 					TACAttributeColumn[] blockingColumns = table.Columns.Where((TACAttributeColumn a) => a.ColumnType == TACAttributeColumnType.Confounding || a.ColumnType == TACAttributeColumnType.Blocking).ToArray();
 					if (blockingColumns.Length != 0)
 					{
@@ -946,15 +946,15 @@ namespace TACAnalysisSetup
 					}, arrayType, analysisType, libPath, attributeTable, resultName, tacResultPath, outputFolder, algorithmSetting, configVersion, method, designMatrix, contrastMatrix, blockingMatrix, factorLevelDict, originalOrders);
 					analysis.RunAnalysis();
 				}
-				catch (Exception e2)
+				catch (Exception ex)
 				{
 					if (analysis != null)
 					{
-						analysis.WriteLog(e2.ToString());
+						analysis.WriteLog(ex.ToString());
 					}
 					else
 					{
-						Logger.LogException(e2);
+						Logger.LogException(ex);
 					}
 					throw;
 				}
