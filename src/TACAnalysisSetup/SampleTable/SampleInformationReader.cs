@@ -84,7 +84,7 @@ namespace TACAnalysisSetup.SampleTable
             using (Stream stream = File.OpenRead(celOrChpFilePath))
             {
                 CalvinData data;
-                CalvinProcessor  processor = CalvinProcessor.OpenCalvinData(stream, out data);
+                CalvinProcessor.OpenCalvinData(stream, out data);
                 FindParameters(data.DataHeader, parametersToFind, result);
             }
             return result;

@@ -43,12 +43,12 @@ namespace TACAnalysisSetup.SampleTable
 
             this._attributeValueChanged = attributeValueChanged;
 
-            string arrayType, fileID, ArrayID;
+            string arrayType, fileID, arrayID;
             using (Stream stream = File.OpenRead(filePath))
             {
                 CalvinData data;
                 CalvinProcessor processor = CalvinProcessor.OpenCalvinData(stream, out data);
-                CalvinHelper.GetArrayInfo(data, out arrayType, out fileID, out ArrayID);
+                CalvinHelper.GetArrayInfo(data, out arrayType, out fileID, out arrayID);
 
                 if (this.FileType == SampleFileType.CHP)
                 {
@@ -63,7 +63,7 @@ namespace TACAnalysisSetup.SampleTable
             }
             this.ArrayType = arrayType;
             this.FileID = fileID;
-            this.ArrayID = ArrayID;
+            this.ArrayID = arrayID;
             if (string.IsNullOrEmpty(this.ArrayType))
             {
                 throw new Exception("Unable to determine the ArrayType");

@@ -365,8 +365,8 @@ namespace TACAnalysisSetup.SampleTable
 
         private void ShowSignalHistogram()
         {
-            var summaryVM = new Graph.SignalHistogram.SignalHistogramViewModel( new Graph.SignalHistogram.InteropTableDataSource(_interopTable) );
-            ShowWindow(summaryVM);
+            var histogramVM = new Graph.SignalHistogram.SignalHistogramViewModel( new Graph.SignalHistogram.InteropTableDataSource(_interopTable) );
+            ShowWindow(histogramVM);
         }
 
         private void ShowImages()
@@ -658,11 +658,11 @@ namespace TACAnalysisSetup.SampleTable
                 {
                     using (DialogService.Instance.Begin(false))
                     {
-                        Dictionary<string, string> dictColValue = 
+                        Dictionary<string, string> keyToNameMappings = 
                             new Dictionary<string, string>(this.AttributeColumns.Count);
                         foreach (var col in AttributeColumns.Values.OrderBy(c => c.DisplayIndex).ToArray())
                         {
-                            dictColValue[col.ColumnKey] = col.ColumnName;
+                            keyToNameMappings[col.ColumnKey] = col.ColumnName;
                         }
 
                         foreach (SampleRowVM row in Rows)
@@ -672,7 +672,7 @@ namespace TACAnalysisSetup.SampleTable
                                 arrFileName = SampleFileUtilities.GetDefaultARRFilePath(row.FilePath);
 
                             SampleFileUtilities.SaveAttributes(row.FilePath, arrFileName,
-                                row.ConvertToColNameDict(dictColValue));
+                                row.ConvertToColNameDict(keyToNameMappings));
                         }
                     }
                 }
@@ -855,13 +855,12 @@ namespace TACAnalysisSetup.SampleTable
                     var result = DialogService.Instance.ShowMessage(message, "GCOS CEL Files", DialogButton.YesNo);
                     if (result == true)
                     {
-                        List<string> convertedFileNames = new List<string>();
+                        List<string> failedConversionFileNames = new List<string>();
                         foreach (var t in gcosFilesForConversion)
                         {
-                            bool resultConvert = CalvinHelper.ConvertGCOSCELFile(t.Item1);
-                            if (!resultConvert)
+                            if (!CalvinHelper.ConvertGCOSCELFile(t.Item1))
                             {
-                                convertedFileNames.Add(t.Item1);
+                                failedConversionFileNames.Add(t.Item1);
                                 continue;
                             }
 
@@ -881,9 +880,9 @@ namespace TACAnalysisSetup.SampleTable
 
                         }
 
-                        if (convertedFileNames.Count > 0)
+                        if (failedConversionFileNames.Count > 0)
                         {
-                            DialogService.Instance.ShowMessage("Failed to convert the following file(s) to AGCC format: \n" + string.Join("\n", convertedFileNames.Select(f => Path.GetFileName(f))),
+                            DialogService.Instance.ShowMessage("Failed to convert the following file(s) to AGCC format: \n" + string.Join("\n", failedConversionFileNames.Select(f => Path.GetFileName(f))),
                                 null);
                         }
                     }

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using TACResources;
-using TACResources.ViewModels;
 
 namespace TACAnalysisSetup.SampleTable
 {
@@ -330,7 +329,7 @@ namespace TACAnalysisSetup.SampleTable
             vm.Rows.SortByOriginalIndex();
         }
 
-        #region ColumnDataContextKey
+        #region ColumnBindingKey
         public static readonly DependencyProperty ColumnBindingKeyProperty =
             DependencyProperty.RegisterAttached("ColumnBindingKey", typeof(string), typeof(DataGridColumn), new PropertyMetadata());
         public static void SetColumnBindingKey(UIElement element, string value)
@@ -401,17 +400,17 @@ namespace TACAnalysisSetup.SampleTable
             var vm = DataContext as SampleTableVM;
             if (vm == null) return;
 
-            var chpFiles = new List<string>(files.Length);
+            var sampleFiles = new List<string>(files.Length);
             foreach (var f in files)
             {
                 if (string.IsNullOrEmpty(f)) continue;
                 if (f.EndsWith(".chp", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".cel", StringComparison.OrdinalIgnoreCase))
                 {
-                    chpFiles.Add(f);
+                    sampleFiles.Add(f);
                 }
             }
 
-            if (chpFiles.Count > 0) vm.ImportFiles(chpFiles.ToArray(), null);
+            if (sampleFiles.Count > 0) vm.ImportFiles(sampleFiles.ToArray(), null);
         }
 
         private void GeneListContextMenu_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
@@ -420,7 +419,7 @@ namespace TACAnalysisSetup.SampleTable
             var vm = DataContext as SampleTableVM;
             if (cm != null && cm.IsVisible && vm != null)
             {
-                ((BaseVM)vm).RaisePropertyChangedEvent("InstalledGeneLists");
+                vm.RaisePropertyChangedEvent("InstalledGeneLists");
 
                 var gs = TryFindResource("installedGeneListCollection") as CollectionViewSource;
                 if(gs != null && gs.View != null)
