@@ -88,7 +88,7 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
 
         protected override Size MeasureOverride(Size constraint)
         {
-            IntensityImageDetailVM img = DataContext is IntensityImageDetailVM data ? data : (IntensityImageDetailVM)null;
+            IntensityImageDetailVM img = DataContext as IntensityImageDetailVM;
             if (img == null) return new Size(0, 0);
             return new Size(img.CELWidth * Scale, img.CELHeight * Scale);
         }

@@ -276,10 +276,10 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
 
             using (Bitmap bmp = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format24bppRgb))
             {
-                BitmapData data0 = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bmp.PixelFormat);
-                int stride = data0.Stride;
+                BitmapData bitmapData = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, bmp.PixelFormat);
+                int stride = bitmapData.Stride;
 
-                byte* scan0 = (byte*)(void*)data0.Scan0;
+                byte* scan0 = (byte*)bitmapData.Scan0;
                 for (int iy = 0; iy < height; iy++)
                 {
                     for (int ix = 0; ix < width; ix++)
@@ -290,7 +290,7 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
                         scan0[(ix * 3) + (iy * stride) + 2] = color.R;
                     }
                 }
-                bmp.UnlockBits(data0);
+                bmp.UnlockBits(bitmapData);
 
                 IntPtr hBitmap = bmp.GetHbitmap();
                 imageSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(

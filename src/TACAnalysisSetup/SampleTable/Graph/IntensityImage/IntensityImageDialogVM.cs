@@ -131,10 +131,10 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
             DialogService.Instance.Progress = 0;
             DialogService.Instance.BeginProcess(true);
 
-            Dictionary<string, ImageVM>         _prevImages = new Dictionary<string, ImageVM>(Images.Count);
+            Dictionary<string, ImageVM>         prevImages = new Dictionary<string, ImageVM>(Images.Count);
             foreach (ImageVM image in Images)
                 if (image.Error == null)
-                    _prevImages.Add(image.FilePath.ToLower(), image);
+                    prevImages.Add(image.FilePath.ToLower(), image);
 
             TaskHelper.RunAsync(() =>
                 {
@@ -145,7 +145,7 @@ namespace TACAnalysisSetup.SampleTable.Graph.IntensityImage
                             break;
 
                         ImageVM image;
-                        if (!_prevImages.TryGetValue(loadTarget.FilePath.ToLower(), out image))
+                        if (!prevImages.TryGetValue(loadTarget.FilePath.ToLower(), out image))
                             image = new ImageVM(loadTarget.FilePath, loadTarget.Row);
 
                         if (image.Min < min)
