@@ -29,8 +29,7 @@ namespace TACPCALibrary
             float[][] x = new float[n][];
             for (int i = 0; i < n; i++)
             {
-                string[] probesetNames;
-                x[i] = CalvinHelper.ReadSignals(filePaths[i], out probesetNames);
+                x[i] = CalvinHelper.ReadSignals(filePaths[i], out _);
                 if (x[i].Length != x[0].Length)
                     throw new InvalidDataException(string.Format(
                         "{0} holds {1} signals but {2} holds {3}; PCA needs files of one kind and one array type.",

@@ -28,7 +28,7 @@ namespace TACResources
                 if (dispatcher == null)
                     done(error);
                 else
-                    dispatcher.BeginInvoke((Action)(() => done(error)));
+                    dispatcher.BeginInvoke(() => done(error));
             });
         }
 

@@ -24,8 +24,7 @@ namespace TACAnalysisSetup.Tests
             string path = Path.Combine(TestSetup.NewFolder(), "G1.CEL");
             float[] values = { 100, 200, 300, 400, 500, 600 };
             CalvinWriter.WriteXdaCel(path, "Mini-Array", 2, 3, values);
-            string[] names;
-            InvalidDataException ex = Assert.Throws<InvalidDataException>(() => CalvinHelper.ReadSignals(path, out names));
+            InvalidDataException ex = Assert.Throws<InvalidDataException>(() => CalvinHelper.ReadSignals(path, out _));
             Assert.Equal("Not a Calvin file; expected magic number 59, found 64.", ex.Message);
 
             Assert.True(CalvinHelper.ConvertGCOSCELFile(path));
@@ -36,7 +35,7 @@ namespace TACAnalysisSetup.Tests
                 CalvinProcessor.OpenCalvinData(stream, out data);
                 Assert.Equal(("Mini-Array", "2", "3"), (Param(data, "affymetrix-array-type"), Param(data, "affymetrix-cel-rows"), Param(data, "affymetrix-cel-cols")));
             }
-            Assert.Equal(values.Select(v => (float)Math.Log2(v)), CalvinHelper.ReadSignals(path, out names));
+            Assert.Equal(values.Select(v => (float)Math.Log2(v)), CalvinHelper.ReadSignals(path, out _));
         }
 
         [Fact]

@@ -38,12 +38,12 @@ namespace TACLibrary.ARR
                 return;
             }
 
-            string arrayType, fileId, arrayId;
+            string arrayId;
             using (Stream stream = File.OpenRead(filePath))
             {
                 CalvinData data;
                 CalvinProcessor.OpenCalvinData(stream, out data);
-                CalvinHelper.GetArrayInfo(data, out arrayType, out fileId, out arrayId);
+                CalvinHelper.GetArrayInfo(data, out _, out _, out arrayId);
             }
 
             XElement array = new XElement("PhysicalArray", new XAttribute("Type", "affymetrix-calvin-array"));

@@ -140,7 +140,7 @@ namespace TACLibrary.Calvin
                     WriteInt(s, 3);
                     WriteWString(s, "Default Group");
                     string[] names = { "Intensity", "StdDev", "Pixel" };
-                    for (int d = 0; d < 3; d++)
+                    for (int d = 0; d < names.Length; d++)
                     {
                         Patch(s, setPointer);
                         long rowPointer = s.Position;

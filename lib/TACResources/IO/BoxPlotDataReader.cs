@@ -13,8 +13,7 @@ namespace TACResources.IO
         /// </summary>
         public static PercentilesInfo GetPercentiles(string filePath)
         {
-            string[] probesetNames;
-            double[] values = CalvinHelper.ReadSignals(filePath, out probesetNames)
+            double[] values = CalvinHelper.ReadSignals(filePath, out _)
                 .Where(v => !float.IsNaN(v) && !float.IsInfinity(v))
                 .Select(v => (double)v).ToArray();
 

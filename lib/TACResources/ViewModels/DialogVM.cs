@@ -133,9 +133,7 @@ namespace TACResources.ViewModels
                     Dispose();
             };
 
-            ISupportInitializeVM init = this as ISupportInitializeVM;
-            if (init != null)
-                init.Initialize();
+            (this as ISupportInitializeVM)?.Initialize();
 
             return window;
         }
@@ -193,7 +191,7 @@ namespace TACResources.ViewModels
             if (e.Key == Key.Enter && Options.HandleEnterKey && hasOK)
                 Close(window, true);
             else if (e.Key == Key.Escape && Options.HandleEscKey)
-                Close(window, Options.Button == DialogButton.OKCancel || Options.Button == DialogButton.YesNo ? false : (bool?)null);
+                Close(window, Options.Button == DialogButton.OKCancel || Options.Button == DialogButton.YesNo ? false : null);
             else
                 return;
             e.Handled = true;
